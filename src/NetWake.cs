@@ -1,20 +1,19 @@
 using System;
 using System.IO.Ports;
 using System.Text;
-using System.Windows.Threading;
 using System.Windows;
 
 namespace zConfig
 {
     /// <summary>
-    /// Drives the serial exchange from a dispatcher timer, stepping through eComSta states and
+    /// Drives the serial exchange from a Windows Forms timer, stepping through eComSta states and
     /// updating the form.
     /// </summary>
     class NetWake
     {
         public TProtocol Protocol;
 
-        DispatcherTimer dispatcherTimer;
+        System.Windows.Forms.Timer dispatcherTimer;
         eComSta _eCom;
         FrmControl frm;
           int mode;
@@ -42,7 +41,7 @@ namespace zConfig
             AdcToV = VOP / 1024.0f * 2;
             adc[0] = adc[1] = adc[2] = 0;
             Protocol = new TWake();
-            dispatcherTimer = new DispatcherTimer();
+            dispatcherTimer = new System.Windows.Forms.Timer();
             dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
             eCom = eComSta.TryOpen;
             mode = 0;
@@ -54,9 +53,9 @@ namespace zConfig
         }
         public void TimerStop() {
             // Returns at once when the timer is idle, since no tick would ever clear the flag.
-            if (dispatcherTimer.IsEnabled == false)
+            if (dispatcherTimer.Enabled == false)
                 return;
-            // Spins the dispatcher until the next tick stops the timer, so the caller resumes only
+            // Spins the message loop until the next tick stops the timer, so the caller resumes only
             // after a tick has run.
             timerOnTik = true;
             while (timerOnTik) {
@@ -174,13 +173,10 @@ namespace zConfig
         }
 
         /// <summary>
-        /// Runs queued dispatcher work at Background priority so the UI updates inside a loop or
-        /// setter.
+        /// Processes pending window messages so the UI updates inside a loop or setter.
         /// </summary>
         public static void DoEvents() {
-            System.Windows.Threading.Dispatcher.CurrentDispatcher
-                .Invoke(DispatcherPriority.Background,
-                new EmptyDelegate(delegate { }));
+            System.Windows.Forms.Application.DoEvents();
         }
 
         public eComSta eCom {
@@ -190,7 +186,7 @@ namespace zConfig
             set {
                 // Each state change restarts the timer so its interval takes effect from now.
                 dispatcherTimer.Stop();
-                dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 200);
+                dispatcherTimer.Interval = 200;
                 _eCom = value;
                 int bypassDoEvent = 0;
                 switch (value) {
@@ -206,14 +202,14 @@ namespace zConfig
                         Protocol._serialPort.Close();
                         // Opening and version requests retry once a second instead of every 200
                         // ms.
-                        dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 1000);
+                        dispatcherTimer.Interval = 1000;
                         frm.Status.Text = "Открытие порта...";
                         frm.ComPort.Text ="---";
                         frm.VerFW.Text = "---";
 
                         break;
                     case eComSta.GetVer:
-                        dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 1000);
+                        dispatcherTimer.Interval = 1000;
                         frm.ComPort.Text = Protocol._serialPort.PortName;
                         frm.Status.Text = $"Адрес не отвечает.";
                         frm.VerFW.Text = "---";

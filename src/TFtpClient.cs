@@ -191,7 +191,7 @@ namespace zConfig
                  request = (FtpWebRequest)WebRequest.Create(serverUri);
                  request.Method = "RETR";
                 Stream response = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
-                FileStream fstream = File.Create( Path.GetDirectoryName(Properties.Settings.Default.strFirmwareFileName )+ "\\" + fname);
+                FileStream fstream = File.Create(Path.Combine(Path.GetDirectoryName(Properties.Settings.Default.strFirmwareFileName), fname));
                 byte[] buffer = new byte[1024];
                     fp.lblStatus.Text = string.Format("Скачиваю прошивку {0}, размер - {1}", fname, size);
                     fp.prgMain.Maximum =  (int)size/(1024/4);
@@ -230,7 +230,7 @@ namespace zConfig
                 request.Proxy = null;
                 request.Method = "RETR";
                 Stream response = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
-                FileStream fstream = File.Create( Path.GetDirectoryName(Properties.Settings.Default.strFirmwareFileName )+ "\\version.txt");
+                FileStream fstream = File.Create(Path.Combine(Path.GetDirectoryName(Properties.Settings.Default.strFirmwareFileName), "version.txt"));
                 byte[] buffer = new byte[1024];
                 int bytesSize;
                     do

@@ -8,6 +8,7 @@ using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using System.Reflection;
+using MiniExcelLibs;
 
 
 namespace zConfig
@@ -285,6 +286,8 @@ namespace zConfig
 
         }
 
+        static Regex m_Version = new Regex(@"(z5rs_up_(?<major>\d+)_(?<minor>\d+)_(?<red>\d+).\w+)");
+
         private int GetLocalVersion(out string str)
         {
             DirectoryInfo di = new DirectoryInfo(".\\");
@@ -334,11 +337,11 @@ namespace zConfig
             if (v != 0)
             {
                 Properties.Settings.Default.LastVersion = v;
-                Properties.Settings.Default.strFirmwareFileName = Path.GetDirectoryName(zConfig.Properties.Settings.Default.strFirmwareFileName) + "\\" + NewVer;
+                Properties.Settings.Default.strFirmwareFileName = Path.Combine(Path.GetDirectoryName(zConfig.Properties.Settings.Default.strFirmwareFileName), NewVer);
                 
                 DoEvents();
                 Ftp.GetFtpVersionTxtGuide();
-                System.Diagnostics.Process.Start(@"C:\Windows\System32\notepad.exe", Path.GetDirectoryName(zConfig.Properties.Settings.Default.strFirmwareFileName) + "\\version.txt");
+                System.Diagnostics.Process.Start(@"C:\Windows\System32\notepad.exe", Path.Combine(Path.GetDirectoryName(zConfig.Properties.Settings.Default.strFirmwareFileName), "version.txt"));
                 if (CurVer == null) CurVer = "Файл не неайден";
                 string text = "Доступна новая версия обновлений --.\n"+
                     "Устаревшая версия:\t "+CurVer + "\n"+
@@ -364,11 +367,11 @@ namespace zConfig
 
         private void mnuDownLoad_Click(object sender, EventArgs e)
         {
-
+            toolStripBtnReadFlash.PerformClick();
         }
         private void mnuUpLoad_Click(object sender, EventArgs e)
         {
-
+            toolStripBtnWriteFlash.PerformClick();
         }
 
         private void mnSave_Click(object sender, EventArgs e)
@@ -768,6 +771,30 @@ namespace zConfig
                 { MessageBox.Show("chose Excel sheet path..", "Information", MessageBoxButtons.OK, MessageBoxIcon.Information); }
             }
         }
+        private void btnKeyExportExcel_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog fdlg = new SaveFileDialog();
+            fdlg.Filter = "Excel Sheet(*.xlsx)|*.xlsx";
+            fdlg.RestoreDirectory = true;
+            if (fdlg.ShowDialog() == DialogResult.OK)
+            {
+                MiniExcel.SaveAs(fdlg.FileName, g_Keys.Select(k => new Dictionary<string, object> {
+                    { "Ключ", KeyConvertToHex(k.id) }, { "Владелец", k.name }, { "Блокирован", k.blk } }), overwriteFile: true);
+                Properties.Settings.Default.strExcelFileName = fdlg.FileName;
+            }
+        }
+
+        // Список ключей из файла Excel: ключ XX-XX-XX-XX-XX-XX-XX, владелец, блокирован.
+        private void ExcelKeyFileOpen()
+        {
+            if (!File.Exists(Properties.Settings.Default.strExcelFileName))
+                return;
+            bindingSource.Clear();
+            foreach (var row in MiniExcel.Query(Properties.Settings.Default.strExcelFileName, useHeaderRow: true).Cast<IDictionary<string, object>>())
+                bindingSource.Add(new W1Key { id = KeyConvertToUInt64(row["Ключ"].ToString()),
+                    name = Convert.ToString(row["Владелец"]), blk = Convert.ToBoolean(row["Блокирован"]) });
+        }
+
         //release object 
         private void releaseObject(object obj)
         {

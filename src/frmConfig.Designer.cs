@@ -1,43 +1,1892 @@
 using System.Security.Permissions;
 using System.Security.Cryptography;
+using System.Drawing;
+using System.Windows.Forms;
 
 namespace zConfig
 {
-    public partial class frmConfig 
-    {
-        /// <summary>
-        /// Required designer variable.
-        /// </summary>
-        private System.ComponentModel.IContainer components = null;
+	public partial class frmConfig 
+	{
+		/// <summary>
+		/// Clean up any resources being used.
+		/// </summary>
+		/// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && (components != null))
+			{
+				components.Dispose();
+			}
+			base.Dispose(disposing);
+		}
 
-        /// <summary>
-        /// Clean up any resources being used.
-        /// </summary>
-        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && (components != null))
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
-        }
+		#region Windows Form Designer generated code
 
-        #region Windows Form Designer generated code
-        private System.Windows.Forms.BindingSource bindingSourceLog;
-        private System.Windows.Forms.BindingSource bindingSourceMon;
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{
+			TreeNode treeNode1 = new TreeNode("Общие");
+			TreeNode treeNode2 = new TreeNode("Шлейф 1");
+			TreeNode treeNode3 = new TreeNode("Шлейф 2");
+			TreeNode treeNode4 = new TreeNode("Шлейф 3");
+			TreeNode treeNode5 = new TreeNode("Выходы");
+			TreeNode treeNode6 = new TreeNode("Сирена");
+			TreeNode treeNode7 = new TreeNode("Зуммер");
+			TreeNode treeNode8 = new TreeNode("Замок");
+			TreeNode treeNode9 = new TreeNode("Настройки", new TreeNode[] {
+				treeNode1,
+				treeNode2,
+				treeNode3,
+				treeNode4,
+				treeNode5,
+				treeNode6,
+				treeNode7,
+				treeNode8});
+			TreeNode treeNode10 = new TreeNode("Ключи");
+			TreeNode treeNode11 = new TreeNode("Мониторинг");
+			TreeNode treeNode12 = new TreeNode("Журнал событий");
+			TreeNode treeNode13 = new TreeNode("Состояние шлейфов");
+			TreeNode treeNode14 = new TreeNode("Обновление");
+			TreeNode treeNode15 = new TreeNode("Контроллер", new TreeNode[] {
+				treeNode10,
+				treeNode11,
+				treeNode12,
+				treeNode13,
+				treeNode14});
+			AGaugeLabel aGaugeLabel1 = new AGaugeLabel();
+			AGaugeLabel aGaugeLabel2 = new AGaugeLabel();
+			AGaugeLabel aGaugeLabel3 = new AGaugeLabel();
+			this.components = new System.ComponentModel.Container();
+			this.toolStrip1 = new ToolStrip();
+			this.toolStripBtnReadFlash = new ToolStripButton();
+			this.toolStripBtnOpen = new ToolStripButton();
+			this.splitContainer1 = new SplitContainer();
+			this.statusStrip1 = new StatusStrip();
+			this.toolStripStatusLabel1 = new ToolStripStatusLabel();
+			this.toolStripStatusLblCom = new ToolStripStatusLabel();
+			this.toolStripStatusLabel3 = new ToolStripStatusLabel();
+			this.ts_status = new ToolStripStatusLabel();
+			this.toolStripStatusLabel4 = new ToolStripStatusLabel();
+			this.toolStripStatusLblVFW = new ToolStripStatusLabel();
+			this.menuStrip1 = new MenuStrip();
+			this.fileToolStripMenuItem = new ToolStripMenuItem();
+			this.помощьToolStripMenuItem = new ToolStripMenuItem();
+			this.mnuUpdateSearsh = new ToolStripMenuItem();
+			this.mnuUpdate = new ToolStripMenuItem();
+			this.mnuPath = new ToolStripMenuItem();
+			this.toolStripSeparator1 = new ToolStripSeparator();
+			this.mnuAbout = new ToolStripMenuItem();
+			this.imageList1 = new ImageList(this.components);
+			this.toolTip1 = new ToolTip(this.components);
+			this.panPages = new Panel();
+			this.mnuOpen = new ToolStripMenuItem();
+			this.mnuSave = new ToolStripMenuItem();
+			this.toolStripMenuItem1 = new ToolStripSeparator();
+			this.mnuExit = new ToolStripMenuItem();
+			this.openFileDialog1 = new OpenFileDialog();
+			this.saveFileDialog1 = new SaveFileDialog();
+			this.timer1 = new Timer(this.components);
+			this.toolStripStatusLabel2 = new ToolStripStatusLabel();
+			this.tsFileConfig = new ToolStripStatusLabel();
+			this.toolStripBtnSave = new ToolStripButton();
+			this.toolStripSeparator2 = new ToolStripSeparator();
+			this.toolStripBtnWriteFlash = new ToolStripButton();
+			this.toolStripSeparator3 = new ToolStripSeparator();
+			this.toolStripSeparator4 = new ToolStripSeparator();
+			this.toolStripSeparator5 = new ToolStripSeparator();
+			this.mnuDownLoad = new ToolStripMenuItem();
+			this.mnuUpLoad = new ToolStripMenuItem();
+			this.toolStripBtnExit = new ToolStripButton();
+			this.toolStripBtnSaveAs = new ToolStripButton();
+			this.mnuSaveAs = new ToolStripMenuItem();
+			this.tabMenu = new TabControl();
+			this.tabGeneral = new TabPage();
+			this.panel1 = new Panel();
+			this.groupBox2 = new GroupBox();
+			this.tbAddress = new TextBox();
+			this.label15 = new Label();
+			this.label16 = new Label();
+			this.tbNameDevice = new TextBox();
+			this.label10 = new Label();
+			this.tabShleif1 = new TabPage();
+			this.panelInput1 = new Panel();
+			this.panelIn1 = new Panel();
+			this.label11 = new Label();
+			this.tabShleif2 = new TabPage();
+			this.panel3 = new Panel();
+			this.panelIn2 = new Panel();
+			this.label12 = new Label();
+			this.tabSiren = new TabPage();
+			this.panel4 = new Panel();
+			this.panSirena = new Panel();
+			this.gbSirenAlarmOnTime = new GroupBox();
+			this.radioButton36 = new RadioButton();
+			this.radioButton37 = new RadioButton();
+			this.radioButton38 = new RadioButton();
+			this.radioButton39 = new RadioButton();
+			this.radioButton40 = new RadioButton();
+			this.gbSirenAlarmOff = new GroupBox();
+			this.radioButton16 = new RadioButton();
+			this.radioButton19 = new RadioButton();
+			this.gbSirenAlarmOn = new GroupBox();
+			this.radioButton20 = new RadioButton();
+			this.radioButton21 = new RadioButton();
+			this.label13 = new Label();
+			this.tabZummer = new TabPage();
+			this.panel6 = new Panel();
+			this.panZum = new Panel();
+			this.gbZumOnTimeAlarm = new GroupBox();
+			this.radioButton25 = new RadioButton();
+			this.radioButton30 = new RadioButton();
+			this.radioButton33 = new RadioButton();
+			this.radioButton34 = new RadioButton();
+			this.radioButton35 = new RadioButton();
+			this.gbZumMode = new GroupBox();
+			this.checkBox4 = new CheckBox();
+			this.checkBox3 = new CheckBox();
+			this.checkBox2 = new CheckBox();
+			this.checkBox1 = new CheckBox();
+			this.label4 = new Label();
+			this.tabZamok = new TabPage();
+			this.panel7 = new Panel();
+			this.panZamok = new Panel();
+			this.gbLocTime = new GroupBox();
+			this.lblTimeWork = new Label();
+			this.trackBarTimeWork = new TrackBar();
+			this.gbLocType = new GroupBox();
+			this.radioButton31 = new RadioButton();
+			this.radioButton32 = new RadioButton();
+			this.label5 = new Label();
+			this.tabKeys = new TabPage();
+			this.panel8 = new Panel();
+			this.panel12 = new Panel();
+			this.label6 = new Label();
+			this.tabMonitoring = new TabPage();
+			this.panel9 = new Panel();
+			this.panel15 = new Panel();
+			this.dataGridViewMon = new DataGridView();
+			this.label7 = new Label();
+			this.tabLogs = new TabPage();
+			this.panel10 = new Panel();
+			this.panel13 = new Panel();
+			this.panel14 = new Panel();
+			this.btnLogLoad = new Button();
+			this.btnLogSave = new Button();
+			this.dataGridViewLog = new DataGridView();
+			this.label8 = new Label();
+			this.tabShleif3 = new TabPage();
+			this.panel5 = new Panel();
+			this.panelIn3 = new Panel();
+			this.label1 = new Label();
+			this.tbPasswd = new TextBox();
+			this.label2 = new Label();
+			this.chboxCheckLine = new CheckBox();
+			this.chboxAutoRestoreAfterReset = new CheckBox();
+			this.panKeys = new Panel();
+			this.dGVKeys = new DataGridView();
+			this.btnKeyDownLoad = new Button();
+			this.btnKeyUpLoad = new Button();
+			this.btnKeyImportExcel = new Button();
+			this.btnKeyDel = new Button();
+			this.btnKeyExportExcel = new Button();
+			this.btnKeyAdd = new Button();
+			this.groupBox19 = new GroupBox();
+			this.lblKey = new Label();
+			this.label26 = new Label();
+			this.tabShleifStatus = new TabPage();
+			this.panel18 = new Panel();
+			this.panel19 = new Panel();
+			this.label14 = new Label();
+			this.panel20 = new Panel();
+			this.ledBulb0 = new LedBulb();
+			this.lblShl0 = new Label();
+			this.aGauge0 = new AGauge();
+			this.groupBox1 = new GroupBox();
+			this.rbPowerUp2 = new RadioButton();
+			this.rbPowerUp1 = new RadioButton();
+			this.tabUpdate = new TabPage();
+			this.panel21 = new Panel();
+			this.groupBox21 = new GroupBox();
+			this.btnGetUpdate = new Button();
+			this.progBarUpdate = new ProgressBar();
+			this.btnFirmwareOpenFile = new Button();
+			this.btnUpdate = new Button();
+			this.lblFileFirmware = new Label();
+			this.label23 = new Label();
+			this.label24 = new Label();
+			this.groupBoxShl1 = new zConfig.GroupBoxShl();
+			this.radioButton1 = new RadioButton();
+			this.radioButton2 = new RadioButton();
+			this.radioButton3 = new RadioButton();
+			this.panel26 = new Panel();
+			this.tabShl1 = new TabControl();
+			this.tabPage4 = new TabPage();
+			this.panel27 = new Panel();
+			this.tabPage5 = new TabPage();
+			this.panel28 = new Panel();
+			this.groupBox4 = new GroupBox();
+			this.tabPage6 = new TabPage();
+			this.panel29 = new Panel();
+			this.groupBox12 = new GroupBox();
+			this.ledBulb2 = new LedBulb();
+			this.lblShl2 = new Label();
+			this.groupBox8 = new GroupBox();
+			this.ledBulb1 = new LedBulb();
+			this.lblShl1 = new Label();
+			this.groupBox7 = new GroupBox();
+			this.chbUser = new CheckBox();
+			this.txtbUser = new TextBox();
+			this.lblUser = new Label();
+			this.btnAdrSet = new Button();
+			this.btnAdrGet = new Button();
+			this.lblAdcSrc = new Label();
+			this.aGauge2 = new AGauge();
+			this.aGauge1 = new AGauge();
+			this.btnLogErase = new Button();
+			this.btnMonLogClear = new Button();
+			this.groupBox9 = new GroupBox();
+			this.radioButton7 = new RadioButton();
+			this.radioButton4 = new RadioButton();
+			this.groupBox3 = new GroupBox();
+			this.groupBox10 = new GroupBox();
+			this.groupBox11 = new GroupBox();
+			this.radioButton29 = new RadioButton();
+			this.radioButton42 = new RadioButton();
+			this.radioButton28 = new RadioButton();
+			this.radioButton27 = new RadioButton();
+			this.radioButton18 = new RadioButton();
+			this.radioButton8 = new RadioButton();
+			this.groupBox13 = new GroupBox();
+			this.radioButton48 = new RadioButton();
+			this.radioButton49 = new RadioButton();
+			this.radioButton47 = new RadioButton();
+			this.radioButton43 = new RadioButton();
+			this.groupBox15 = new GroupBox();
+			this.radioButton52 = new RadioButton();
+			this.radioButton53 = new RadioButton();
+			this.groupBox14 = new GroupBox();
+			this.radioButton50 = new RadioButton();
+			this.radioButton51 = new RadioButton();
+			this.groupBox16 = new GroupBox();
+			this.radioButton54 = new RadioButton();
+			this.radioButton55 = new RadioButton();
+			this.groupBoxShl2 = new zConfig.GroupBoxShl();
+			this.radioButton11 = new RadioButton();
+			this.radioButton12 = new RadioButton();
+			this.radioButton13 = new RadioButton();
+			this.panel2 = new Panel();
+			this.tabShl2 = new TabControl();
+			this.tabPage1 = new TabPage();
+			this.panel11 = new Panel();
+			this.groupBox5 = new GroupBox();
+			this.radioButton14 = new RadioButton();
+			this.radioButton15 = new RadioButton();
+			this.groupBox6 = new GroupBox();
+			this.radioButton17 = new RadioButton();
+			this.radioButton22 = new RadioButton();
+			this.groupBox17 = new GroupBox();
+			this.radioButton23 = new RadioButton();
+			this.radioButton24 = new RadioButton();
+			this.tabPage2 = new TabPage();
+			this.panel17 = new Panel();
+			this.groupBox18 = new GroupBox();
+			this.radioButton26 = new RadioButton();
+			this.radioButton41 = new RadioButton();
+			this.groupBox20 = new GroupBox();
+			this.radioButton44 = new RadioButton();
+			this.radioButton45 = new RadioButton();
+			this.groupBox22 = new GroupBox();
+			this.radioButton46 = new RadioButton();
+			this.radioButton56 = new RadioButton();
+			this.tabPage3 = new TabPage();
+			this.panel22 = new Panel();
+			this.groupBox23 = new GroupBox();
+			this.radioButton57 = new RadioButton();
+			this.radioButton58 = new RadioButton();
+			this.groupBox24 = new GroupBox();
+			this.radioButton59 = new RadioButton();
+			this.radioButton60 = new RadioButton();
+			this.groupBox25 = new GroupBox();
+			this.radioButton61 = new RadioButton();
+			this.radioButton62 = new RadioButton();
+			this.groupBoxShl3 = new zConfig.GroupBoxShl();
+			this.radioButton65 = new RadioButton();
+			this.radioButton66 = new RadioButton();
+			this.radioButton67 = new RadioButton();
+			this.panel23 = new Panel();
+			this.tabShl3 = new TabControl();
+			this.tabPage7 = new TabPage();
+			this.panel24 = new Panel();
+			this.groupBox26 = new GroupBox();
+			this.radioButton68 = new RadioButton();
+			this.radioButton69 = new RadioButton();
+			this.groupBox27 = new GroupBox();
+			this.radioButton70 = new RadioButton();
+			this.radioButton71 = new RadioButton();
+			this.groupBox28 = new GroupBox();
+			this.radioButton72 = new RadioButton();
+			this.radioButton73 = new RadioButton();
+			this.tabPage8 = new TabPage();
+			this.panel25 = new Panel();
+			this.groupBox29 = new GroupBox();
+			this.radioButton74 = new RadioButton();
+			this.radioButton75 = new RadioButton();
+			this.groupBox30 = new GroupBox();
+			this.radioButton76 = new RadioButton();
+			this.radioButton77 = new RadioButton();
+			this.groupBox31 = new GroupBox();
+			this.radioButton78 = new RadioButton();
+			this.radioButton79 = new RadioButton();
+			this.tabPage9 = new TabPage();
+			this.panel30 = new Panel();
+			this.groupBox32 = new GroupBox();
+			this.radioButton80 = new RadioButton();
+			this.radioButton81 = new RadioButton();
+			this.groupBox33 = new GroupBox();
+			this.radioButton82 = new RadioButton();
+			this.radioButton83 = new RadioButton();
+			this.groupBox34 = new GroupBox();
+			this.radioButton84 = new RadioButton();
+			this.radioButton85 = new RadioButton();
+			this.radioButton87 = new RadioButton();
+			this.radioButton86 = new RadioButton();
+			this.tabOut = new TabPage();
+			this.panel31 = new Panel();
+			this.panel32 = new Panel();
+			this.panOut = new Panel();
+			this.label21 = new Label();
+			this.gbOut2 = new zConfig.GroupBoxShl();
+			this.radioButton91 = new RadioButton();
+			this.radioButton92 = new RadioButton();
+			this.radioButton93 = new RadioButton();
+			this.gbOut1 = new zConfig.GroupBoxShl();
+			this.radioButton88 = new RadioButton();
+			this.radioButton89 = new RadioButton();
+			this.radioButton90 = new RadioButton();
+			this.trackBar1 = new TrackBar();
+			this.treeView1 = new TreeView();
+			this.menuStrip1.SuspendLayout();
+			this.toolStrip1.SuspendLayout();
+			this.statusStrip1.SuspendLayout();
+			this.splitContainer1.Panel1.SuspendLayout();
+			this.splitContainer1.Panel2.SuspendLayout();
+			this.splitContainer1.SuspendLayout();
+			this.panPages.SuspendLayout();
+			this.tabMenu.SuspendLayout();
+			((System.ComponentModel.ISupportInitialize)(this.trackBarTimeWork)).BeginInit();
+			((System.ComponentModel.ISupportInitialize)(this.dGVKeys)).BeginInit();
+			((System.ComponentModel.ISupportInitialize)(this.dataGridViewMon)).BeginInit();
+			((System.ComponentModel.ISupportInitialize)(this.dataGridViewLog)).BeginInit();
+			((System.ComponentModel.ISupportInitialize)(this.trackBar1)).BeginInit();
+			this.SuspendLayout();
+			// menuStrip1
+			this.menuStrip1.Items.AddRange(new ToolStripItem[] {
+				this.fileToolStripMenuItem,
+				this.помощьToolStripMenuItem});
+			this.menuStrip1.Location = new Point(0, 0);
+			this.menuStrip1.Name = "menuStrip1";
+			this.menuStrip1.Size = new Size(664, 24);
+			this.fileToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
+				this.mnuOpen,
+				this.mnuSave,
+				this.mnuSaveAs,
+				new ToolStripSeparator(),
+				this.mnuDownLoad,
+				this.mnuUpLoad,
+				this.toolStripMenuItem1,
+				this.mnuExit});
+			this.fileToolStripMenuItem.Name = "fileToolStripMenuItem";
+			this.fileToolStripMenuItem.Text = "&Файл";
+			this.mnuOpen.Name = "mnuOpen";
+			this.mnuOpen.Text = "Открыть...";
+			this.mnuOpen.Click += new System.EventHandler(this.mnOpen_Click);
+			this.mnuSave.Name = "mnuSave";
+			this.mnuSave.Text = "Сохранить";
+			this.mnuSave.Click += new System.EventHandler(this.mnSave_Click);
+			this.mnuSaveAs.Name = "mnuSaveAs";
+			this.mnuSaveAs.Text = "Сохранить как...";
+			this.mnuSaveAs.Click += new System.EventHandler(this.mnuSaveAs_Click);
+			this.mnuDownLoad.Name = "mnuDownLoad";
+			this.mnuDownLoad.Text = "Считать из устройства";
+			this.mnuDownLoad.Click += new System.EventHandler(this.mnuDownLoad_Click);
+			this.mnuUpLoad.Name = "mnuUpLoad";
+			this.mnuUpLoad.Text = "Записать в устройство";
+			this.mnuUpLoad.Click += new System.EventHandler(this.mnuUpLoad_Click);
+			this.toolStripMenuItem1.Name = "toolStripMenuItem1";
+			this.mnuExit.Name = "mnuExit";
+			this.mnuExit.Text = "Выход";
+			this.mnuExit.Click += new System.EventHandler(this.mnuExit_Click);
+			this.помощьToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
+				this.mnuUpdateSearsh,
+				this.mnuUpdate,
+				this.mnuPath,
+				this.toolStripSeparator1,
+				this.mnuAbout});
+			this.помощьToolStripMenuItem.Name = "помощьToolStripMenuItem";
+			this.помощьToolStripMenuItem.Text = "Помощь";
+			this.mnuUpdateSearsh.Name = "mnuUpdateSearsh";
+			this.mnuUpdateSearsh.Text = "Поиск обновлений";
+			this.mnuUpdateSearsh.Click += new System.EventHandler(this.mnuUpdateSearsh_Click);
+			this.mnuUpdate.Name = "mnuUpdate";
+			this.mnuUpdate.Text = "Обновить";
+			this.mnuUpdate.Click += new System.EventHandler(this.mnuUpdate_Click);
+			this.mnuPath.Name = "mnuPath";
+			this.mnuPath.Text = "Папка программы";
+			this.mnuPath.Click += new System.EventHandler(this.mnuPath_Click);
+			this.toolStripSeparator1.Name = "toolStripSeparator1";
+			this.mnuAbout.Name = "mnuAbout";
+			this.mnuAbout.Text = "О программе";
+			this.mnuAbout.Click += new System.EventHandler(this.mnuAbout_Click);
+			// toolStrip1
+			this.toolStrip1.Items.AddRange(new ToolStripItem[] {
+				this.toolStripBtnOpen,
+				this.toolStripSeparator2,
+				this.toolStripBtnSave,
+				this.toolStripSeparator3,
+				this.toolStripBtnSaveAs,
+				this.toolStripSeparator4,
+				this.toolStripBtnReadFlash,
+				this.toolStripBtnWriteFlash,
+				this.toolStripSeparator5,
+				this.toolStripBtnExit});
+			this.toolStrip1.Location = new Point(0, 24);
+			this.toolStrip1.Name = "toolStrip1";
+			this.toolStrip1.Size = new Size(664, 25);
+			this.toolStripBtnOpen.Name = "toolStripBtnOpen";
+			this.toolStripBtnOpen.DisplayStyle = ToolStripItemDisplayStyle.Text;
+			this.toolStripBtnOpen.Text = "Открыть";
+			this.toolStripBtnOpen.Click += new System.EventHandler(this.toolStripBtnOpen_Click);
+			this.toolStripSeparator2.Name = "toolStripSeparator2";
+			this.toolStripBtnSave.Name = "toolStripBtnSave";
+			this.toolStripBtnSave.DisplayStyle = ToolStripItemDisplayStyle.Text;
+			this.toolStripBtnSave.Text = "Сохранить";
+			this.toolStripBtnSave.Click += new System.EventHandler(this.toolStripBtnSave_Click);
+			this.toolStripSeparator3.Name = "toolStripSeparator3";
+			this.toolStripBtnSaveAs.Name = "toolStripBtnSaveAs";
+			this.toolStripBtnSaveAs.DisplayStyle = ToolStripItemDisplayStyle.Text;
+			this.toolStripBtnSaveAs.Text = "Сохранить как";
+			this.toolStripBtnSaveAs.Click += new System.EventHandler(this.toolStripBtnSaveAs_Click);
+			this.toolStripSeparator4.Name = "toolStripSeparator4";
+			this.toolStripBtnReadFlash.Name = "toolStripBtnReadFlash";
+			this.toolStripBtnReadFlash.DisplayStyle = ToolStripItemDisplayStyle.Text;
+			this.toolStripBtnReadFlash.Text = "Считать";
+			this.toolStripBtnReadFlash.Click += new System.EventHandler(this.toolStripBtnReadFlash_Click);
+			this.toolStripBtnWriteFlash.Name = "toolStripBtnWriteFlash";
+			this.toolStripBtnWriteFlash.DisplayStyle = ToolStripItemDisplayStyle.Text;
+			this.toolStripBtnWriteFlash.Text = "Записать";
+			this.toolStripBtnWriteFlash.Click += new System.EventHandler(this.toolStripBtnWriteFlash_Click);
+			this.toolStripSeparator5.Name = "toolStripSeparator5";
+			this.toolStripBtnExit.Name = "toolStripBtnExit";
+			this.toolStripBtnExit.DisplayStyle = ToolStripItemDisplayStyle.Text;
+			this.toolStripBtnExit.Text = "Выход";
+			this.toolStripBtnExit.Click += new System.EventHandler(this.toolStripBtnExit_Click);
+			// statusStrip1
+			this.statusStrip1.Items.AddRange(new ToolStripItem[] {
+				this.toolStripStatusLabel1,
+				this.toolStripStatusLblCom,
+				this.toolStripStatusLabel3,
+				this.ts_status,
+				this.toolStripStatusLabel4,
+				this.toolStripStatusLblVFW,
+				this.toolStripStatusLabel2,
+				this.tsFileConfig});
+			this.statusStrip1.Location = new Point(0, 489);
+			this.statusStrip1.Name = "statusStrip1";
+			this.statusStrip1.Size = new Size(664, 22);
+			this.toolStripStatusLabel1.Name = "toolStripStatusLabel1";
+			this.toolStripStatusLabel1.Text = "Порт:";
+			this.toolStripStatusLblCom.Name = "toolStripStatusLblCom";
+			this.toolStripStatusLblCom.Text = "---";
+			this.toolStripStatusLabel3.Name = "toolStripStatusLabel3";
+			this.toolStripStatusLabel3.Text = "Состояние:";
+			this.ts_status.Name = "ts_status";
+			this.ts_status.Text = "---";
+			this.toolStripStatusLabel4.Name = "toolStripStatusLabel4";
+			this.toolStripStatusLabel4.Text = "Версия:";
+			this.toolStripStatusLblVFW.Name = "toolStripStatusLblVFW";
+			this.toolStripStatusLblVFW.Text = "---";
+			this.toolStripStatusLabel2.Name = "toolStripStatusLabel2";
+			this.toolStripStatusLabel2.Text = "Файл:";
+			this.tsFileConfig.Name = "tsFileConfig";
+			this.tsFileConfig.Text = "---";
+			// splitContainer1
+			this.splitContainer1.Panel1.Controls.Add(this.treeView1);
+			this.splitContainer1.Panel2.Controls.Add(this.panPages);
+			this.splitContainer1.Dock = DockStyle.Fill;
+			this.splitContainer1.Location = new Point(0, 49);
+			this.splitContainer1.Name = "splitContainer1";
+			this.splitContainer1.Size = new Size(664, 440);
+			this.splitContainer1.SplitterDistance = 230;
+			this.treeView1.Dock = DockStyle.Fill;
+			this.treeView1.Name = "treeView1";
+			treeNode1.Tag = "1";
+			treeNode2.Tag = "2";
+			treeNode3.Tag = "3";
+			treeNode4.Tag = "4";
+			treeNode5.Tag = "5";
+			treeNode6.Tag = "6";
+			treeNode7.Tag = "7";
+			treeNode8.Tag = "8";
+			treeNode9.Tag = "0";
+			treeNode10.Tag = "9";
+			treeNode11.Tag = "10";
+			treeNode12.Tag = "11";
+			treeNode13.Tag = "12";
+			treeNode14.Tag = "13";
+			treeNode15.Tag = "0";
+			this.treeView1.Nodes.AddRange(new TreeNode[] {
+				treeNode9,
+				treeNode15});
+			this.treeView1.AfterSelect += new TreeViewEventHandler(this.treeView1_AfterSelect);
+			this.panPages.Controls.Add(this.tabMenu);
+			this.panPages.Dock = DockStyle.Fill;
+			this.panPages.Name = "panPages";
+			this.tabMenu.Controls.AddRange(new Control[] {
+				this.tabGeneral, this.tabShleif1, this.tabShleif2, this.tabShleif3, this.tabOut,
+				this.tabSiren, this.tabZummer, this.tabZamok, this.tabKeys, this.tabMonitoring, this.tabLogs,
+				this.tabShleifStatus, this.tabUpdate});
+			this.tabMenu.Dock = DockStyle.Fill;
+			this.tabMenu.Name = "tabMenu";
+			// tabGeneral
+			this.tabGeneral.Controls.Add(this.panel1);
+			this.tabGeneral.Name = "tabGeneral";
+			this.tabGeneral.Text = "Общие";
+			this.panel1.Controls.AddRange(new Control[] {
+				this.groupBox2, this.label2, this.tbPasswd, this.chboxCheckLine,
+				this.chboxAutoRestoreAfterReset, this.groupBox1, this.label10});
+			this.panel1.Dock = DockStyle.Fill;
+			this.panel1.Name = "panel1";
+			this.groupBox2.Controls.AddRange(new Control[] {
+				this.label15, this.tbAddress, this.btnAdrGet, this.btnAdrSet, this.label16,
+				this.tbNameDevice});
+			this.groupBox2.Location = new Point(8, 36);
+			this.groupBox2.Name = "groupBox2";
+			this.groupBox2.Size = new Size(410, 92);
+			this.groupBox2.Text = "Устройство";
+			this.label15.AutoSize = true;
+			this.label15.Location = new Point(10, 25);
+			this.label15.Name = "label15";
+			this.label15.Text = "Адрес (1-255):";
+			this.tbAddress.Location = new Point(110, 22);
+			this.tbAddress.Name = "tbAddress";
+			this.tbAddress.Size = new Size(50, 20);
+			this.tbAddress.Text = "1";
+			this.tbAddress.KeyPress += new KeyPressEventHandler(this.tbAddress_KeyPress);
+			this.btnAdrGet.Location = new Point(170, 20);
+			this.btnAdrGet.Name = "btnAdrGet";
+			this.btnAdrGet.Size = new Size(100, 23);
+			this.btnAdrGet.Text = "Считать";
+			this.btnAdrGet.Click += new System.EventHandler(this.btnAdrGet_Click);
+			this.btnAdrSet.Location = new Point(276, 20);
+			this.btnAdrSet.Name = "btnAdrSet";
+			this.btnAdrSet.Size = new Size(100, 23);
+			this.btnAdrSet.Text = "Записать";
+			this.btnAdrSet.Click += new System.EventHandler(this.btnAdrSet_Click);
+			this.label16.AutoSize = true;
+			this.label16.Location = new Point(10, 59);
+			this.label16.Name = "label16";
+			this.label16.Text = "Имя устройства:";
+			this.tbNameDevice.Location = new Point(110, 56);
+			this.tbNameDevice.Name = "tbNameDevice";
+			this.tbNameDevice.Size = new Size(266, 20);
+			this.label2.AutoSize = true;
+			this.label2.Location = new Point(16, 141);
+			this.label2.Name = "label2";
+			this.label2.Text = "Пароль:";
+			this.tbPasswd.Location = new Point(118, 138);
+			this.tbPasswd.Name = "tbPasswd";
+			this.tbPasswd.Size = new Size(120, 20);
+			this.chboxCheckLine.AutoSize = true;
+			this.chboxCheckLine.Location = new Point(16, 168);
+			this.chboxCheckLine.Name = "chboxCheckLine";
+			this.chboxCheckLine.Text = "Контроль линии связи";
+			this.chboxAutoRestoreAfterReset.AutoSize = true;
+			this.chboxAutoRestoreAfterReset.Location = new Point(16, 192);
+			this.chboxAutoRestoreAfterReset.Name = "chboxAutoRestoreAfterReset";
+			this.chboxAutoRestoreAfterReset.Text = "Восстанавливать режим после сброса";
+			this.groupBox1.Controls.AddRange(new Control[] {
+				this.rbPowerUp1, this.rbPowerUp2});
+			this.groupBox1.Location = new Point(8, 220);
+			this.groupBox1.Name = "groupBox1";
+			this.groupBox1.Size = new Size(410, 72);
+			this.groupBox1.Text = "После включения питания";
+			this.rbPowerUp1.AutoSize = true;
+			this.rbPowerUp1.Checked = true;
+			this.rbPowerUp1.Location = new Point(12, 20);
+			this.rbPowerUp1.Name = "rbPowerUp1";
+			this.rbPowerUp1.Text = "Восстановить режим охраны";
+			this.rbPowerUp2.AutoSize = true;
+			this.rbPowerUp2.Location = new Point(12, 44);
+			this.rbPowerUp2.Name = "rbPowerUp2";
+			this.rbPowerUp2.Text = "Снять с охраны";
+			this.label10.Dock = DockStyle.Top;
+			this.label10.Name = "label10";
+			this.label10.Size = new Size(430, 28);
+			this.label10.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label10.Text = "Общие настройки";
+			// tabShleif1
+			this.tabShleif1.Controls.Add(this.panelInput1);
+			this.tabShleif1.Name = "tabShleif1";
+			this.tabShleif1.Text = "Шлейф 1";
+			this.panelInput1.Controls.AddRange(new Control[] {
+				this.panelIn1, this.label11});
+			this.panelInput1.Dock = DockStyle.Fill;
+			this.panelInput1.Name = "panelInput1";
+			this.panelIn1.Controls.Add(this.groupBoxShl1);
+			this.panelIn1.Dock = DockStyle.Fill;
+			this.panelIn1.Name = "panelIn1";
+			this.groupBoxShl1.Controls.AddRange(new Control[] {
+				this.radioButton1, this.radioButton2, this.radioButton3, this.panel26});
+			this.groupBoxShl1.Location = new Point(8, 8);
+			this.groupBoxShl1.Name = "groupBoxShl1";
+			this.groupBoxShl1.Size = new Size(410, 272);
+			this.groupBoxShl1.Text = "Режим шлейфа";
+			this.radioButton1.AutoSize = true;
+			this.radioButton1.Checked = true;
+			this.radioButton1.Location = new Point(12, 20);
+			this.radioButton1.Name = "radioButton1";
+			this.radioButton1.Tag = "0";
+			this.radioButton1.Text = "Охранный";
+			this.radioButton1.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton2.AutoSize = true;
+			this.radioButton2.Location = new Point(130, 20);
+			this.radioButton2.Name = "radioButton2";
+			this.radioButton2.Tag = "1";
+			this.radioButton2.Text = "Пожарный";
+			this.radioButton2.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton3.AutoSize = true;
+			this.radioButton3.Location = new Point(248, 20);
+			this.radioButton3.Name = "radioButton3";
+			this.radioButton3.Tag = "2";
+			this.radioButton3.Text = "Тревожная кнопка";
+			this.radioButton3.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.panel26.Controls.Add(this.tabShl1);
+			this.panel26.Location = new Point(6, 46);
+			this.panel26.Name = "panel26";
+			this.panel26.Size = new Size(398, 218);
+			this.tabShl1.Controls.AddRange(new Control[] {
+				this.tabPage4, this.tabPage5, this.tabPage6});
+			this.tabShl1.Dock = DockStyle.Fill;
+			this.tabShl1.Name = "tabShl1";
+			this.tabPage4.Controls.Add(this.panel27);
+			this.tabPage4.Name = "tabPage4";
+			this.tabPage4.Text = "Охранный";
+			this.panel27.Controls.AddRange(new Control[] {
+				this.groupBox4, this.groupBox9, this.groupBox3});
+			this.panel27.Dock = DockStyle.Fill;
+			this.panel27.Name = "panel27";
+			this.groupBox4.Controls.AddRange(new Control[] {
+				this.radioButton87, this.radioButton86});
+			this.groupBox4.Location = new Point(6, 6);
+			this.groupBox4.Name = "groupBox4";
+			this.groupBox4.Size = new Size(376, 50);
+			this.groupBox4.Text = "Задержка на вход";
+			this.groupBox4.Enter += new System.EventHandler(this.groupBox4_Enter);
+			this.radioButton87.AutoSize = true;
+			this.radioButton87.Checked = true;
+			this.radioButton87.Location = new Point(12, 20);
+			this.radioButton87.Name = "radioButton87";
+			this.radioButton87.Text = "Нет";
+			this.radioButton86.AutoSize = true;
+			this.radioButton86.Location = new Point(190, 20);
+			this.radioButton86.Name = "radioButton86";
+			this.radioButton86.Text = "30 сек";
+			this.groupBox9.Controls.AddRange(new Control[] {
+				this.radioButton7, this.radioButton4});
+			this.groupBox9.Location = new Point(6, 62);
+			this.groupBox9.Name = "groupBox9";
+			this.groupBox9.Size = new Size(376, 50);
+			this.groupBox9.Text = "Автоперевзятие";
+			this.radioButton7.AutoSize = true;
+			this.radioButton7.Checked = true;
+			this.radioButton7.Location = new Point(12, 20);
+			this.radioButton7.Name = "radioButton7";
+			this.radioButton7.Text = "Нет";
+			this.radioButton4.AutoSize = true;
+			this.radioButton4.Location = new Point(190, 20);
+			this.radioButton4.Name = "radioButton4";
+			this.radioButton4.Text = "Да";
+			this.groupBox3.Controls.AddRange(new Control[] {
+				this.radioButton29, this.radioButton42});
+			this.groupBox3.Location = new Point(6, 118);
+			this.groupBox3.Name = "groupBox3";
+			this.groupBox3.Size = new Size(376, 50);
+			this.groupBox3.Text = "Тип извещателя";
+			this.radioButton29.AutoSize = true;
+			this.radioButton29.Checked = true;
+			this.radioButton29.Location = new Point(12, 20);
+			this.radioButton29.Name = "radioButton29";
+			this.radioButton29.Text = "Нормально замкнутый";
+			this.radioButton42.AutoSize = true;
+			this.radioButton42.Location = new Point(190, 20);
+			this.radioButton42.Name = "radioButton42";
+			this.radioButton42.Text = "Нормально разомкнутый";
+			this.tabPage5.Controls.Add(this.panel28);
+			this.tabPage5.Name = "tabPage5";
+			this.tabPage5.Text = "Пожарный";
+			this.panel28.Controls.AddRange(new Control[] {
+				this.groupBox10, this.groupBox11, this.groupBox13});
+			this.panel28.Dock = DockStyle.Fill;
+			this.panel28.Name = "panel28";
+			this.groupBox10.Controls.AddRange(new Control[] {
+				this.radioButton28, this.radioButton27});
+			this.groupBox10.Location = new Point(6, 6);
+			this.groupBox10.Name = "groupBox10";
+			this.groupBox10.Size = new Size(376, 50);
+			this.groupBox10.Text = "Перезапрос извещателей";
+			this.radioButton28.AutoSize = true;
+			this.radioButton28.Checked = true;
+			this.radioButton28.Location = new Point(12, 20);
+			this.radioButton28.Name = "radioButton28";
+			this.radioButton28.Text = "Нет";
+			this.radioButton27.AutoSize = true;
+			this.radioButton27.Location = new Point(190, 20);
+			this.radioButton27.Name = "radioButton27";
+			this.radioButton27.Text = "Да";
+			this.groupBox11.Controls.AddRange(new Control[] {
+				this.radioButton18, this.radioButton8});
+			this.groupBox11.Location = new Point(6, 62);
+			this.groupBox11.Name = "groupBox11";
+			this.groupBox11.Size = new Size(376, 50);
+			this.groupBox11.Text = "Тип извещателя";
+			this.radioButton18.AutoSize = true;
+			this.radioButton18.Checked = true;
+			this.radioButton18.Location = new Point(12, 20);
+			this.radioButton18.Name = "radioButton18";
+			this.radioButton18.Text = "Дымовой";
+			this.radioButton8.AutoSize = true;
+			this.radioButton8.Location = new Point(190, 20);
+			this.radioButton8.Name = "radioButton8";
+			this.radioButton8.Text = "Тепловой";
+			this.groupBox13.Controls.AddRange(new Control[] {
+				this.radioButton48, this.radioButton49, this.radioButton47, this.radioButton43});
+			this.groupBox13.Location = new Point(6, 118);
+			this.groupBox13.Name = "groupBox13";
+			this.groupBox13.Size = new Size(376, 50);
+			this.groupBox13.Text = "Задержка перезапроса";
+			this.groupBox13.Enter += new System.EventHandler(this.groupBox13_Enter);
+			this.radioButton48.Checked = true;
+			this.radioButton48.Location = new Point(12, 20);
+			this.radioButton48.Name = "radioButton48";
+			this.radioButton48.Size = new Size(86, 24);
+			this.radioButton48.Text = "5 сек";
+			this.radioButton49.Location = new Point(100, 20);
+			this.radioButton49.Name = "radioButton49";
+			this.radioButton49.Size = new Size(86, 24);
+			this.radioButton49.Text = "10 сек";
+			this.radioButton47.Location = new Point(188, 20);
+			this.radioButton47.Name = "radioButton47";
+			this.radioButton47.Size = new Size(86, 24);
+			this.radioButton47.Text = "15 сек";
+			this.radioButton43.Location = new Point(276, 20);
+			this.radioButton43.Name = "radioButton43";
+			this.radioButton43.Size = new Size(86, 24);
+			this.radioButton43.Text = "30 сек";
+			this.tabPage6.Controls.Add(this.panel29);
+			this.tabPage6.Name = "tabPage6";
+			this.tabPage6.Text = "Тревожная кнопка";
+			this.panel29.Controls.AddRange(new Control[] {
+				this.groupBox15, this.groupBox14, this.groupBox16});
+			this.panel29.Dock = DockStyle.Fill;
+			this.panel29.Name = "panel29";
+			this.groupBox15.Controls.AddRange(new Control[] {
+				this.radioButton52, this.radioButton53});
+			this.groupBox15.Location = new Point(6, 6);
+			this.groupBox15.Name = "groupBox15";
+			this.groupBox15.Size = new Size(376, 50);
+			this.groupBox15.Text = "Тихая тревога";
+			this.radioButton52.AutoSize = true;
+			this.radioButton52.Checked = true;
+			this.radioButton52.Location = new Point(12, 20);
+			this.radioButton52.Name = "radioButton52";
+			this.radioButton52.Text = "Нет";
+			this.radioButton53.AutoSize = true;
+			this.radioButton53.Location = new Point(190, 20);
+			this.radioButton53.Name = "radioButton53";
+			this.radioButton53.Text = "Да";
+			this.groupBox14.Controls.AddRange(new Control[] {
+				this.radioButton50, this.radioButton51});
+			this.groupBox14.Location = new Point(6, 62);
+			this.groupBox14.Name = "groupBox14";
+			this.groupBox14.Size = new Size(376, 50);
+			this.groupBox14.Text = "Включать сирену";
+			this.radioButton50.AutoSize = true;
+			this.radioButton50.Checked = true;
+			this.radioButton50.Location = new Point(12, 20);
+			this.radioButton50.Name = "radioButton50";
+			this.radioButton50.Text = "Да";
+			this.radioButton51.AutoSize = true;
+			this.radioButton51.Location = new Point(190, 20);
+			this.radioButton51.Name = "radioButton51";
+			this.radioButton51.Text = "Нет";
+			this.groupBox16.Controls.AddRange(new Control[] {
+				this.radioButton54, this.radioButton55});
+			this.groupBox16.Location = new Point(6, 118);
+			this.groupBox16.Name = "groupBox16";
+			this.groupBox16.Size = new Size(376, 50);
+			this.groupBox16.Text = "Сброс тревоги";
+			this.radioButton54.AutoSize = true;
+			this.radioButton54.Checked = true;
+			this.radioButton54.Location = new Point(12, 20);
+			this.radioButton54.Name = "radioButton54";
+			this.radioButton54.Text = "Ключом";
+			this.radioButton55.AutoSize = true;
+			this.radioButton55.Location = new Point(190, 20);
+			this.radioButton55.Name = "radioButton55";
+			this.radioButton55.Text = "Автоматически";
+			this.label11.Dock = DockStyle.Top;
+			this.label11.Name = "label11";
+			this.label11.Size = new Size(430, 28);
+			this.label11.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label11.Text = "Шлейф 1";
+			// tabShleif2
+			this.tabShleif2.Controls.Add(this.panel3);
+			this.tabShleif2.Name = "tabShleif2";
+			this.tabShleif2.Text = "Шлейф 2";
+			this.panel3.Controls.AddRange(new Control[] {
+				this.panelIn2, this.label12});
+			this.panel3.Dock = DockStyle.Fill;
+			this.panel3.Name = "panel3";
+			this.panelIn2.Controls.Add(this.groupBoxShl2);
+			this.panelIn2.Dock = DockStyle.Fill;
+			this.panelIn2.Name = "panelIn2";
+			this.groupBoxShl2.Controls.AddRange(new Control[] {
+				this.radioButton11, this.radioButton12, this.radioButton13, this.panel2});
+			this.groupBoxShl2.Location = new Point(8, 8);
+			this.groupBoxShl2.Name = "groupBoxShl2";
+			this.groupBoxShl2.Size = new Size(410, 272);
+			this.groupBoxShl2.Text = "Режим шлейфа";
+			this.radioButton11.AutoSize = true;
+			this.radioButton11.Checked = true;
+			this.radioButton11.Location = new Point(12, 20);
+			this.radioButton11.Name = "radioButton11";
+			this.radioButton11.Tag = "0";
+			this.radioButton11.Text = "Охранный";
+			this.radioButton11.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton12.AutoSize = true;
+			this.radioButton12.Location = new Point(130, 20);
+			this.radioButton12.Name = "radioButton12";
+			this.radioButton12.Tag = "1";
+			this.radioButton12.Text = "Пожарный";
+			this.radioButton12.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton13.AutoSize = true;
+			this.radioButton13.Location = new Point(248, 20);
+			this.radioButton13.Name = "radioButton13";
+			this.radioButton13.Tag = "2";
+			this.radioButton13.Text = "Тревожная кнопка";
+			this.radioButton13.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.panel2.Controls.Add(this.tabShl2);
+			this.panel2.Location = new Point(6, 46);
+			this.panel2.Name = "panel2";
+			this.panel2.Size = new Size(398, 218);
+			this.tabShl2.Controls.AddRange(new Control[] {
+				this.tabPage1, this.tabPage2, this.tabPage3});
+			this.tabShl2.Dock = DockStyle.Fill;
+			this.tabShl2.Name = "tabShl2";
+			this.tabPage1.Controls.Add(this.panel11);
+			this.tabPage1.Name = "tabPage1";
+			this.tabPage1.Text = "Охранный";
+			this.panel11.Controls.AddRange(new Control[] {
+				this.groupBox5, this.groupBox6, this.groupBox17});
+			this.panel11.Dock = DockStyle.Fill;
+			this.panel11.Name = "panel11";
+			this.groupBox5.Controls.AddRange(new Control[] {
+				this.radioButton14, this.radioButton15});
+			this.groupBox5.Location = new Point(6, 6);
+			this.groupBox5.Name = "groupBox5";
+			this.groupBox5.Size = new Size(376, 50);
+			this.groupBox5.Text = "Задержка на вход";
+			this.radioButton14.AutoSize = true;
+			this.radioButton14.Checked = true;
+			this.radioButton14.Location = new Point(12, 20);
+			this.radioButton14.Name = "radioButton14";
+			this.radioButton14.Text = "Нет";
+			this.radioButton15.AutoSize = true;
+			this.radioButton15.Location = new Point(190, 20);
+			this.radioButton15.Name = "radioButton15";
+			this.radioButton15.Text = "30 сек";
+			this.groupBox6.Controls.AddRange(new Control[] {
+				this.radioButton17, this.radioButton22});
+			this.groupBox6.Location = new Point(6, 62);
+			this.groupBox6.Name = "groupBox6";
+			this.groupBox6.Size = new Size(376, 50);
+			this.groupBox6.Text = "Автоперевзятие";
+			this.radioButton17.AutoSize = true;
+			this.radioButton17.Checked = true;
+			this.radioButton17.Location = new Point(12, 20);
+			this.radioButton17.Name = "radioButton17";
+			this.radioButton17.Text = "Нет";
+			this.radioButton22.AutoSize = true;
+			this.radioButton22.Location = new Point(190, 20);
+			this.radioButton22.Name = "radioButton22";
+			this.radioButton22.Text = "Да";
+			this.groupBox17.Controls.AddRange(new Control[] {
+				this.radioButton23, this.radioButton24});
+			this.groupBox17.Location = new Point(6, 118);
+			this.groupBox17.Name = "groupBox17";
+			this.groupBox17.Size = new Size(376, 50);
+			this.groupBox17.Text = "Тип извещателя";
+			this.radioButton23.AutoSize = true;
+			this.radioButton23.Checked = true;
+			this.radioButton23.Location = new Point(12, 20);
+			this.radioButton23.Name = "radioButton23";
+			this.radioButton23.Text = "Нормально замкнутый";
+			this.radioButton24.AutoSize = true;
+			this.radioButton24.Location = new Point(190, 20);
+			this.radioButton24.Name = "radioButton24";
+			this.radioButton24.Text = "Нормально разомкнутый";
+			this.tabPage2.Controls.Add(this.panel17);
+			this.tabPage2.Name = "tabPage2";
+			this.tabPage2.Text = "Пожарный";
+			this.panel17.Controls.AddRange(new Control[] {
+				this.groupBox18, this.groupBox20, this.groupBox22});
+			this.panel17.Dock = DockStyle.Fill;
+			this.panel17.Name = "panel17";
+			this.groupBox18.Controls.AddRange(new Control[] {
+				this.radioButton26, this.radioButton41});
+			this.groupBox18.Location = new Point(6, 6);
+			this.groupBox18.Name = "groupBox18";
+			this.groupBox18.Size = new Size(376, 50);
+			this.groupBox18.Text = "Перезапрос извещателей";
+			this.radioButton26.AutoSize = true;
+			this.radioButton26.Checked = true;
+			this.radioButton26.Location = new Point(12, 20);
+			this.radioButton26.Name = "radioButton26";
+			this.radioButton26.Text = "Нет";
+			this.radioButton41.AutoSize = true;
+			this.radioButton41.Location = new Point(190, 20);
+			this.radioButton41.Name = "radioButton41";
+			this.radioButton41.Text = "Да";
+			this.groupBox20.Controls.AddRange(new Control[] {
+				this.radioButton44, this.radioButton45});
+			this.groupBox20.Location = new Point(6, 62);
+			this.groupBox20.Name = "groupBox20";
+			this.groupBox20.Size = new Size(376, 50);
+			this.groupBox20.Text = "Тип извещателя";
+			this.radioButton44.AutoSize = true;
+			this.radioButton44.Checked = true;
+			this.radioButton44.Location = new Point(12, 20);
+			this.radioButton44.Name = "radioButton44";
+			this.radioButton44.Text = "Дымовой";
+			this.radioButton45.AutoSize = true;
+			this.radioButton45.Location = new Point(190, 20);
+			this.radioButton45.Name = "radioButton45";
+			this.radioButton45.Text = "Тепловой";
+			this.groupBox22.Controls.AddRange(new Control[] {
+				this.radioButton46, this.radioButton56});
+			this.groupBox22.Location = new Point(6, 118);
+			this.groupBox22.Name = "groupBox22";
+			this.groupBox22.Size = new Size(376, 50);
+			this.groupBox22.Text = "Задержка перезапроса";
+			this.radioButton46.AutoSize = true;
+			this.radioButton46.Checked = true;
+			this.radioButton46.Location = new Point(12, 20);
+			this.radioButton46.Name = "radioButton46";
+			this.radioButton46.Text = "5 сек";
+			this.radioButton56.AutoSize = true;
+			this.radioButton56.Location = new Point(190, 20);
+			this.radioButton56.Name = "radioButton56";
+			this.radioButton56.Text = "15 сек";
+			this.tabPage3.Controls.Add(this.panel22);
+			this.tabPage3.Name = "tabPage3";
+			this.tabPage3.Text = "Тревожная кнопка";
+			this.panel22.Controls.AddRange(new Control[] {
+				this.groupBox23, this.groupBox24, this.groupBox25});
+			this.panel22.Dock = DockStyle.Fill;
+			this.panel22.Name = "panel22";
+			this.groupBox23.Controls.AddRange(new Control[] {
+				this.radioButton57, this.radioButton58});
+			this.groupBox23.Location = new Point(6, 6);
+			this.groupBox23.Name = "groupBox23";
+			this.groupBox23.Size = new Size(376, 50);
+			this.groupBox23.Text = "Тихая тревога";
+			this.radioButton57.AutoSize = true;
+			this.radioButton57.Checked = true;
+			this.radioButton57.Location = new Point(12, 20);
+			this.radioButton57.Name = "radioButton57";
+			this.radioButton57.Text = "Нет";
+			this.radioButton58.AutoSize = true;
+			this.radioButton58.Location = new Point(190, 20);
+			this.radioButton58.Name = "radioButton58";
+			this.radioButton58.Text = "Да";
+			this.groupBox24.Controls.AddRange(new Control[] {
+				this.radioButton59, this.radioButton60});
+			this.groupBox24.Location = new Point(6, 62);
+			this.groupBox24.Name = "groupBox24";
+			this.groupBox24.Size = new Size(376, 50);
+			this.groupBox24.Text = "Включать сирену";
+			this.radioButton59.AutoSize = true;
+			this.radioButton59.Checked = true;
+			this.radioButton59.Location = new Point(12, 20);
+			this.radioButton59.Name = "radioButton59";
+			this.radioButton59.Text = "Да";
+			this.radioButton60.AutoSize = true;
+			this.radioButton60.Location = new Point(190, 20);
+			this.radioButton60.Name = "radioButton60";
+			this.radioButton60.Text = "Нет";
+			this.groupBox25.Controls.AddRange(new Control[] {
+				this.radioButton61, this.radioButton62});
+			this.groupBox25.Location = new Point(6, 118);
+			this.groupBox25.Name = "groupBox25";
+			this.groupBox25.Size = new Size(376, 50);
+			this.groupBox25.Text = "Сброс тревоги";
+			this.radioButton61.AutoSize = true;
+			this.radioButton61.Checked = true;
+			this.radioButton61.Location = new Point(12, 20);
+			this.radioButton61.Name = "radioButton61";
+			this.radioButton61.Text = "Ключом";
+			this.radioButton62.AutoSize = true;
+			this.radioButton62.Location = new Point(190, 20);
+			this.radioButton62.Name = "radioButton62";
+			this.radioButton62.Text = "Автоматически";
+			this.label12.Dock = DockStyle.Top;
+			this.label12.Name = "label12";
+			this.label12.Size = new Size(430, 28);
+			this.label12.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label12.Text = "Шлейф 2";
+			// tabShleif3
+			this.tabShleif3.Controls.Add(this.panel5);
+			this.tabShleif3.Name = "tabShleif3";
+			this.tabShleif3.Text = "Шлейф 3";
+			this.panel5.Controls.AddRange(new Control[] {
+				this.panelIn3, this.label1});
+			this.panel5.Dock = DockStyle.Fill;
+			this.panel5.Name = "panel5";
+			this.panelIn3.Controls.Add(this.groupBoxShl3);
+			this.panelIn3.Dock = DockStyle.Fill;
+			this.panelIn3.Name = "panelIn3";
+			this.groupBoxShl3.Controls.AddRange(new Control[] {
+				this.radioButton65, this.radioButton66, this.radioButton67, this.panel23});
+			this.groupBoxShl3.Location = new Point(8, 8);
+			this.groupBoxShl3.Name = "groupBoxShl3";
+			this.groupBoxShl3.Size = new Size(410, 272);
+			this.groupBoxShl3.Text = "Режим шлейфа";
+			this.radioButton65.AutoSize = true;
+			this.radioButton65.Checked = true;
+			this.radioButton65.Location = new Point(12, 20);
+			this.radioButton65.Name = "radioButton65";
+			this.radioButton65.Tag = "0";
+			this.radioButton65.Text = "Охранный";
+			this.radioButton65.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton66.AutoSize = true;
+			this.radioButton66.Location = new Point(130, 20);
+			this.radioButton66.Name = "radioButton66";
+			this.radioButton66.Tag = "1";
+			this.radioButton66.Text = "Пожарный";
+			this.radioButton66.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton67.AutoSize = true;
+			this.radioButton67.Location = new Point(248, 20);
+			this.radioButton67.Name = "radioButton67";
+			this.radioButton67.Tag = "2";
+			this.radioButton67.Text = "Тревожная кнопка";
+			this.radioButton67.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.panel23.Controls.Add(this.tabShl3);
+			this.panel23.Location = new Point(6, 46);
+			this.panel23.Name = "panel23";
+			this.panel23.Size = new Size(398, 218);
+			this.tabShl3.Controls.AddRange(new Control[] {
+				this.tabPage7, this.tabPage8, this.tabPage9});
+			this.tabShl3.Dock = DockStyle.Fill;
+			this.tabShl3.Name = "tabShl3";
+			this.tabPage7.Controls.Add(this.panel24);
+			this.tabPage7.Name = "tabPage7";
+			this.tabPage7.Text = "Охранный";
+			this.panel24.Controls.AddRange(new Control[] {
+				this.groupBox26, this.groupBox27, this.groupBox28});
+			this.panel24.Dock = DockStyle.Fill;
+			this.panel24.Name = "panel24";
+			this.groupBox26.Controls.AddRange(new Control[] {
+				this.radioButton68, this.radioButton69});
+			this.groupBox26.Location = new Point(6, 6);
+			this.groupBox26.Name = "groupBox26";
+			this.groupBox26.Size = new Size(376, 50);
+			this.groupBox26.Text = "Задержка на вход";
+			this.radioButton68.AutoSize = true;
+			this.radioButton68.Checked = true;
+			this.radioButton68.Location = new Point(12, 20);
+			this.radioButton68.Name = "radioButton68";
+			this.radioButton68.Text = "Нет";
+			this.radioButton69.AutoSize = true;
+			this.radioButton69.Location = new Point(190, 20);
+			this.radioButton69.Name = "radioButton69";
+			this.radioButton69.Text = "30 сек";
+			this.groupBox27.Controls.AddRange(new Control[] {
+				this.radioButton70, this.radioButton71});
+			this.groupBox27.Location = new Point(6, 62);
+			this.groupBox27.Name = "groupBox27";
+			this.groupBox27.Size = new Size(376, 50);
+			this.groupBox27.Text = "Автоперевзятие";
+			this.radioButton70.AutoSize = true;
+			this.radioButton70.Checked = true;
+			this.radioButton70.Location = new Point(12, 20);
+			this.radioButton70.Name = "radioButton70";
+			this.radioButton70.Text = "Нет";
+			this.radioButton71.AutoSize = true;
+			this.radioButton71.Location = new Point(190, 20);
+			this.radioButton71.Name = "radioButton71";
+			this.radioButton71.Text = "Да";
+			this.groupBox28.Controls.AddRange(new Control[] {
+				this.radioButton72, this.radioButton73});
+			this.groupBox28.Location = new Point(6, 118);
+			this.groupBox28.Name = "groupBox28";
+			this.groupBox28.Size = new Size(376, 50);
+			this.groupBox28.Text = "Тип извещателя";
+			this.radioButton72.AutoSize = true;
+			this.radioButton72.Checked = true;
+			this.radioButton72.Location = new Point(12, 20);
+			this.radioButton72.Name = "radioButton72";
+			this.radioButton72.Text = "Нормально замкнутый";
+			this.radioButton73.AutoSize = true;
+			this.radioButton73.Location = new Point(190, 20);
+			this.radioButton73.Name = "radioButton73";
+			this.radioButton73.Text = "Нормально разомкнутый";
+			this.tabPage8.Controls.Add(this.panel25);
+			this.tabPage8.Name = "tabPage8";
+			this.tabPage8.Text = "Пожарный";
+			this.panel25.Controls.AddRange(new Control[] {
+				this.groupBox29, this.groupBox30, this.groupBox31});
+			this.panel25.Dock = DockStyle.Fill;
+			this.panel25.Name = "panel25";
+			this.groupBox29.Controls.AddRange(new Control[] {
+				this.radioButton74, this.radioButton75});
+			this.groupBox29.Location = new Point(6, 6);
+			this.groupBox29.Name = "groupBox29";
+			this.groupBox29.Size = new Size(376, 50);
+			this.groupBox29.Text = "Перезапрос извещателей";
+			this.radioButton74.AutoSize = true;
+			this.radioButton74.Checked = true;
+			this.radioButton74.Location = new Point(12, 20);
+			this.radioButton74.Name = "radioButton74";
+			this.radioButton74.Text = "Нет";
+			this.radioButton75.AutoSize = true;
+			this.radioButton75.Location = new Point(190, 20);
+			this.radioButton75.Name = "radioButton75";
+			this.radioButton75.Text = "Да";
+			this.groupBox30.Controls.AddRange(new Control[] {
+				this.radioButton76, this.radioButton77});
+			this.groupBox30.Location = new Point(6, 62);
+			this.groupBox30.Name = "groupBox30";
+			this.groupBox30.Size = new Size(376, 50);
+			this.groupBox30.Text = "Тип извещателя";
+			this.radioButton76.AutoSize = true;
+			this.radioButton76.Checked = true;
+			this.radioButton76.Location = new Point(12, 20);
+			this.radioButton76.Name = "radioButton76";
+			this.radioButton76.Text = "Дымовой";
+			this.radioButton77.AutoSize = true;
+			this.radioButton77.Location = new Point(190, 20);
+			this.radioButton77.Name = "radioButton77";
+			this.radioButton77.Text = "Тепловой";
+			this.groupBox31.Controls.AddRange(new Control[] {
+				this.radioButton78, this.radioButton79});
+			this.groupBox31.Location = new Point(6, 118);
+			this.groupBox31.Name = "groupBox31";
+			this.groupBox31.Size = new Size(376, 50);
+			this.groupBox31.Text = "Задержка перезапроса";
+			this.radioButton78.AutoSize = true;
+			this.radioButton78.Checked = true;
+			this.radioButton78.Location = new Point(12, 20);
+			this.radioButton78.Name = "radioButton78";
+			this.radioButton78.Text = "5 сек";
+			this.radioButton79.AutoSize = true;
+			this.radioButton79.Location = new Point(190, 20);
+			this.radioButton79.Name = "radioButton79";
+			this.radioButton79.Text = "15 сек";
+			this.tabPage9.Controls.Add(this.panel30);
+			this.tabPage9.Name = "tabPage9";
+			this.tabPage9.Text = "Тревожная кнопка";
+			this.panel30.Controls.AddRange(new Control[] {
+				this.groupBox32, this.groupBox33, this.groupBox34});
+			this.panel30.Dock = DockStyle.Fill;
+			this.panel30.Name = "panel30";
+			this.groupBox32.Controls.AddRange(new Control[] {
+				this.radioButton80, this.radioButton81});
+			this.groupBox32.Location = new Point(6, 6);
+			this.groupBox32.Name = "groupBox32";
+			this.groupBox32.Size = new Size(376, 50);
+			this.groupBox32.Text = "Тихая тревога";
+			this.radioButton80.AutoSize = true;
+			this.radioButton80.Checked = true;
+			this.radioButton80.Location = new Point(12, 20);
+			this.radioButton80.Name = "radioButton80";
+			this.radioButton80.Text = "Нет";
+			this.radioButton81.AutoSize = true;
+			this.radioButton81.Location = new Point(190, 20);
+			this.radioButton81.Name = "radioButton81";
+			this.radioButton81.Text = "Да";
+			this.groupBox33.Controls.AddRange(new Control[] {
+				this.radioButton82, this.radioButton83});
+			this.groupBox33.Location = new Point(6, 62);
+			this.groupBox33.Name = "groupBox33";
+			this.groupBox33.Size = new Size(376, 50);
+			this.groupBox33.Text = "Включать сирену";
+			this.radioButton82.AutoSize = true;
+			this.radioButton82.Checked = true;
+			this.radioButton82.Location = new Point(12, 20);
+			this.radioButton82.Name = "radioButton82";
+			this.radioButton82.Text = "Да";
+			this.radioButton83.AutoSize = true;
+			this.radioButton83.Location = new Point(190, 20);
+			this.radioButton83.Name = "radioButton83";
+			this.radioButton83.Text = "Нет";
+			this.groupBox34.Controls.AddRange(new Control[] {
+				this.radioButton84, this.radioButton85});
+			this.groupBox34.Location = new Point(6, 118);
+			this.groupBox34.Name = "groupBox34";
+			this.groupBox34.Size = new Size(376, 50);
+			this.groupBox34.Text = "Сброс тревоги";
+			this.radioButton84.AutoSize = true;
+			this.radioButton84.Checked = true;
+			this.radioButton84.Location = new Point(12, 20);
+			this.radioButton84.Name = "radioButton84";
+			this.radioButton84.Text = "Ключом";
+			this.radioButton85.AutoSize = true;
+			this.radioButton85.Location = new Point(190, 20);
+			this.radioButton85.Name = "radioButton85";
+			this.radioButton85.Text = "Автоматически";
+			this.label1.Dock = DockStyle.Top;
+			this.label1.Name = "label1";
+			this.label1.Size = new Size(430, 28);
+			this.label1.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label1.Text = "Шлейф 3";
+			// tabOut
+			this.tabOut.Controls.Add(this.panel31);
+			this.tabOut.Name = "tabOut";
+			this.tabOut.Text = "Выходы";
+			this.panel31.Controls.AddRange(new Control[] {
+				this.panel32, this.label21});
+			this.panel31.Dock = DockStyle.Fill;
+			this.panel31.Name = "panel31";
+			this.panel32.Controls.Add(this.panOut);
+			this.panel32.Dock = DockStyle.Fill;
+			this.panel32.Name = "panel32";
+			this.panOut.Controls.AddRange(new Control[] {
+				this.gbOut1, this.gbOut2});
+			this.panOut.Dock = DockStyle.Fill;
+			this.panOut.Name = "panOut";
+			this.gbOut1.Controls.AddRange(new Control[] {
+				this.radioButton88, this.radioButton89, this.radioButton90});
+			this.gbOut1.Location = new Point(8, 8);
+			this.gbOut1.Name = "gbOut1";
+			this.gbOut1.Size = new Size(410, 96);
+			this.gbOut1.Text = "Выход 1";
+			this.radioButton88.AutoSize = true;
+			this.radioButton88.Checked = true;
+			this.radioButton88.Location = new Point(12, 20);
+			this.radioButton88.Name = "radioButton88";
+			this.radioButton88.Tag = "0";
+			this.radioButton88.Text = "Индикация режима охраны";
+			this.radioButton88.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton89.AutoSize = true;
+			this.radioButton89.Location = new Point(12, 44);
+			this.radioButton89.Name = "radioButton89";
+			this.radioButton89.Tag = "1";
+			this.radioButton89.Text = "Индикация тревоги";
+			this.radioButton89.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton90.AutoSize = true;
+			this.radioButton90.Location = new Point(12, 68);
+			this.radioButton90.Name = "radioButton90";
+			this.radioButton90.Tag = "2";
+			this.radioButton90.Text = "Дублирование сирены";
+			this.radioButton90.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.gbOut2.Controls.AddRange(new Control[] {
+				this.radioButton91, this.radioButton92, this.radioButton93});
+			this.gbOut2.Location = new Point(8, 110);
+			this.gbOut2.Name = "gbOut2";
+			this.gbOut2.Size = new Size(410, 96);
+			this.gbOut2.Text = "Выход 2";
+			this.radioButton91.AutoSize = true;
+			this.radioButton91.Checked = true;
+			this.radioButton91.Location = new Point(12, 20);
+			this.radioButton91.Name = "radioButton91";
+			this.radioButton91.Tag = "0";
+			this.radioButton91.Text = "Индикация режима охраны";
+			this.radioButton91.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton92.AutoSize = true;
+			this.radioButton92.Location = new Point(12, 44);
+			this.radioButton92.Name = "radioButton92";
+			this.radioButton92.Tag = "1";
+			this.radioButton92.Text = "Индикация тревоги";
+			this.radioButton92.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.radioButton93.AutoSize = true;
+			this.radioButton93.Location = new Point(12, 68);
+			this.radioButton93.Name = "radioButton93";
+			this.radioButton93.Tag = "2";
+			this.radioButton93.Text = "Дублирование сирены";
+			this.radioButton93.CheckedChanged += new System.EventHandler(this.radioButtonShl_CheckedChanged);
+			this.label21.Dock = DockStyle.Top;
+			this.label21.Name = "label21";
+			this.label21.Size = new Size(430, 28);
+			this.label21.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label21.Text = "Выходы";
+			// tabSiren
+			this.tabSiren.Controls.Add(this.panel4);
+			this.tabSiren.Name = "tabSiren";
+			this.tabSiren.Text = "Сирена";
+			this.panel4.Controls.AddRange(new Control[] {
+				this.panSirena, this.label13});
+			this.panel4.Dock = DockStyle.Fill;
+			this.panel4.Name = "panel4";
+			this.panSirena.Controls.AddRange(new Control[] {
+				this.gbSirenAlarmOnTime, this.gbSirenAlarmOn, this.gbSirenAlarmOff});
+			this.panSirena.Dock = DockStyle.Fill;
+			this.panSirena.Name = "panSirena";
+			this.gbSirenAlarmOnTime.Controls.AddRange(new Control[] {
+				this.radioButton36, this.radioButton37, this.radioButton38, this.radioButton39,
+				this.radioButton40});
+			this.gbSirenAlarmOnTime.Location = new Point(8, 8);
+			this.gbSirenAlarmOnTime.Name = "gbSirenAlarmOnTime";
+			this.gbSirenAlarmOnTime.Size = new Size(410, 50);
+			this.gbSirenAlarmOnTime.Text = "Время звучания при тревоге";
+			this.radioButton36.Checked = true;
+			this.radioButton36.Location = new Point(12, 20);
+			this.radioButton36.Name = "radioButton36";
+			this.radioButton36.Size = new Size(76, 24);
+			this.radioButton36.Text = "1 мин";
+			this.radioButton37.Location = new Point(90, 20);
+			this.radioButton37.Name = "radioButton37";
+			this.radioButton37.Size = new Size(76, 24);
+			this.radioButton37.Text = "2 мин";
+			this.radioButton38.Location = new Point(168, 20);
+			this.radioButton38.Name = "radioButton38";
+			this.radioButton38.Size = new Size(76, 24);
+			this.radioButton38.Text = "3 мин";
+			this.radioButton39.Location = new Point(246, 20);
+			this.radioButton39.Name = "radioButton39";
+			this.radioButton39.Size = new Size(76, 24);
+			this.radioButton39.Text = "5 мин";
+			this.radioButton40.Location = new Point(324, 20);
+			this.radioButton40.Name = "radioButton40";
+			this.radioButton40.Size = new Size(76, 24);
+			this.radioButton40.Text = "10 мин";
+			this.gbSirenAlarmOn.Controls.AddRange(new Control[] {
+				this.radioButton20, this.radioButton21});
+			this.gbSirenAlarmOn.Location = new Point(8, 64);
+			this.gbSirenAlarmOn.Name = "gbSirenAlarmOn";
+			this.gbSirenAlarmOn.Size = new Size(410, 50);
+			this.gbSirenAlarmOn.Text = "При постановке на охрану";
+			this.radioButton20.AutoSize = true;
+			this.radioButton20.Checked = true;
+			this.radioButton20.Location = new Point(12, 20);
+			this.radioButton20.Name = "radioButton20";
+			this.radioButton20.Text = "Без сигнала";
+			this.radioButton21.AutoSize = true;
+			this.radioButton21.Location = new Point(190, 20);
+			this.radioButton21.Name = "radioButton21";
+			this.radioButton21.Text = "Короткий сигнал";
+			this.gbSirenAlarmOff.Controls.AddRange(new Control[] {
+				this.radioButton16, this.radioButton19});
+			this.gbSirenAlarmOff.Location = new Point(8, 120);
+			this.gbSirenAlarmOff.Name = "gbSirenAlarmOff";
+			this.gbSirenAlarmOff.Size = new Size(410, 50);
+			this.gbSirenAlarmOff.Text = "При снятии с охраны";
+			this.radioButton16.AutoSize = true;
+			this.radioButton16.Checked = true;
+			this.radioButton16.Location = new Point(12, 20);
+			this.radioButton16.Name = "radioButton16";
+			this.radioButton16.Text = "Без сигнала";
+			this.radioButton19.AutoSize = true;
+			this.radioButton19.Location = new Point(190, 20);
+			this.radioButton19.Name = "radioButton19";
+			this.radioButton19.Text = "Короткий сигнал";
+			this.label13.Dock = DockStyle.Top;
+			this.label13.Name = "label13";
+			this.label13.Size = new Size(430, 28);
+			this.label13.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label13.Text = "Сирена";
+			// tabZummer
+			this.tabZummer.Controls.Add(this.panel6);
+			this.tabZummer.Name = "tabZummer";
+			this.tabZummer.Text = "Зуммер";
+			this.panel6.Controls.AddRange(new Control[] {
+				this.panZum, this.label4});
+			this.panel6.Dock = DockStyle.Fill;
+			this.panel6.Name = "panel6";
+			this.panZum.Controls.AddRange(new Control[] {
+				this.gbZumOnTimeAlarm, this.gbZumMode});
+			this.panZum.Dock = DockStyle.Fill;
+			this.panZum.Name = "panZum";
+			this.gbZumOnTimeAlarm.Controls.AddRange(new Control[] {
+				this.radioButton25, this.radioButton30, this.radioButton33, this.radioButton34,
+				this.radioButton35});
+			this.gbZumOnTimeAlarm.Location = new Point(8, 8);
+			this.gbZumOnTimeAlarm.Name = "gbZumOnTimeAlarm";
+			this.gbZumOnTimeAlarm.Size = new Size(410, 50);
+			this.gbZumOnTimeAlarm.Text = "Время звучания при тревоге";
+			this.radioButton25.Checked = true;
+			this.radioButton25.Location = new Point(12, 20);
+			this.radioButton25.Name = "radioButton25";
+			this.radioButton25.Size = new Size(76, 24);
+			this.radioButton25.Text = "10 сек";
+			this.radioButton30.Location = new Point(90, 20);
+			this.radioButton30.Name = "radioButton30";
+			this.radioButton30.Size = new Size(76, 24);
+			this.radioButton30.Text = "30 сек";
+			this.radioButton33.Location = new Point(168, 20);
+			this.radioButton33.Name = "radioButton33";
+			this.radioButton33.Size = new Size(76, 24);
+			this.radioButton33.Text = "1 мин";
+			this.radioButton34.Location = new Point(246, 20);
+			this.radioButton34.Name = "radioButton34";
+			this.radioButton34.Size = new Size(76, 24);
+			this.radioButton34.Text = "3 мин";
+			this.radioButton35.Location = new Point(324, 20);
+			this.radioButton35.Name = "radioButton35";
+			this.radioButton35.Size = new Size(76, 24);
+			this.radioButton35.Text = "5 мин";
+			this.gbZumMode.Controls.AddRange(new Control[] {
+				this.checkBox1, this.checkBox2, this.checkBox3, this.checkBox4});
+			this.gbZumMode.Location = new Point(8, 64);
+			this.gbZumMode.Name = "gbZumMode";
+			this.gbZumMode.Size = new Size(410, 120);
+			this.gbZumMode.Text = "Режим зуммера";
+			this.checkBox1.AutoSize = true;
+			this.checkBox1.Location = new Point(12, 20);
+			this.checkBox1.Name = "checkBox1";
+			this.checkBox1.Text = "Сигнал при тревоге";
+			this.checkBox2.AutoSize = true;
+			this.checkBox2.Location = new Point(12, 44);
+			this.checkBox2.Name = "checkBox2";
+			this.checkBox2.Text = "Сигнал при постановке на охрану";
+			this.checkBox3.AutoSize = true;
+			this.checkBox3.Location = new Point(12, 68);
+			this.checkBox3.Name = "checkBox3";
+			this.checkBox3.Text = "Сигнал при снятии с охраны";
+			this.checkBox4.AutoSize = true;
+			this.checkBox4.Location = new Point(12, 92);
+			this.checkBox4.Name = "checkBox4";
+			this.checkBox4.Text = "Сигнал при поднесении ключа";
+			this.label4.Dock = DockStyle.Top;
+			this.label4.Name = "label4";
+			this.label4.Size = new Size(430, 28);
+			this.label4.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label4.Text = "Зуммер";
+			// tabZamok
+			this.tabZamok.Controls.Add(this.panel7);
+			this.tabZamok.Name = "tabZamok";
+			this.tabZamok.Text = "Замок";
+			this.panel7.Controls.AddRange(new Control[] {
+				this.panZamok, this.label5});
+			this.panel7.Dock = DockStyle.Fill;
+			this.panel7.Name = "panel7";
+			this.panZamok.Controls.AddRange(new Control[] {
+				this.gbLocType, this.gbLocTime});
+			this.panZamok.Dock = DockStyle.Fill;
+			this.panZamok.Name = "panZamok";
+			this.gbLocType.Controls.AddRange(new Control[] {
+				this.radioButton31, this.radioButton32});
+			this.gbLocType.Location = new Point(8, 8);
+			this.gbLocType.Name = "gbLocType";
+			this.gbLocType.Size = new Size(410, 72);
+			this.gbLocType.Text = "Тип замка";
+			this.radioButton31.AutoSize = true;
+			this.radioButton31.Checked = true;
+			this.radioButton31.Location = new Point(12, 20);
+			this.radioButton31.Name = "radioButton31";
+			this.radioButton31.Tag = "0";
+			this.radioButton31.Text = "Электромеханический";
+			this.radioButton31.CheckedChanged += new System.EventHandler(this.radioBtnZamok_CheckedChanged);
+			this.radioButton32.AutoSize = true;
+			this.radioButton32.Location = new Point(12, 44);
+			this.radioButton32.Name = "radioButton32";
+			this.radioButton32.Tag = "1";
+			this.radioButton32.Text = "Электромагнитный";
+			this.radioButton32.CheckedChanged += new System.EventHandler(this.radioBtnZamok_CheckedChanged);
+			this.gbLocTime.Controls.AddRange(new Control[] {
+				this.trackBarTimeWork, this.lblTimeWork});
+			this.gbLocTime.Location = new Point(8, 88);
+			this.gbLocTime.Name = "gbLocTime";
+			this.gbLocTime.Size = new Size(410, 96);
+			this.gbLocTime.Text = "Время работы замка";
+			this.trackBarTimeWork.Location = new Point(10, 20);
+			this.trackBarTimeWork.Name = "trackBarTimeWork";
+			this.trackBarTimeWork.Size = new Size(390, 45);
+			this.trackBarTimeWork.Minimum = 1;
+			this.trackBarTimeWork.Maximum = 50;
+			this.trackBarTimeWork.Value = 1;
+			this.trackBarTimeWork.Scroll += new System.EventHandler(this.trackBarTimeWork_Scroll);
+			this.trackBarTimeWork.ValueChanged += new System.EventHandler(this.trackBarTimeWork_ValueChanged);
+			this.lblTimeWork.AutoSize = true;
+			this.lblTimeWork.Location = new Point(12, 68);
+			this.lblTimeWork.Name = "lblTimeWork";
+			this.lblTimeWork.Text = "Время работы 0,1 сек.";
+			this.label5.Dock = DockStyle.Top;
+			this.label5.Name = "label5";
+			this.label5.Size = new Size(430, 28);
+			this.label5.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label5.Text = "Замок";
+			// tabKeys
+			this.tabKeys.Controls.Add(this.panel8);
+			this.tabKeys.Name = "tabKeys";
+			this.tabKeys.Text = "Ключи";
+			this.panel8.Controls.AddRange(new Control[] {
+				this.panel12, this.label6});
+			this.panel8.Dock = DockStyle.Fill;
+			this.panel8.Name = "panel8";
+			this.panel12.Controls.AddRange(new Control[] {
+				this.dGVKeys, this.panKeys});
+			this.panel12.Dock = DockStyle.Fill;
+			this.panel12.Name = "panel12";
+			this.dGVKeys.Dock = DockStyle.Fill;
+			this.dGVKeys.Name = "dGVKeys";
+			this.dGVKeys.CellClick += new DataGridViewCellEventHandler(this.dGVKeys_CellClick);
+			this.dGVKeys.CellFormatting += new DataGridViewCellFormattingEventHandler(this.dGVKeys_CellFormatting);
+			this.dGVKeys.RowHeaderMouseClick += new DataGridViewCellMouseEventHandler(this.dGVKeys_RowHeaderMouseClick);
+			this.panKeys.Controls.AddRange(new Control[] {
+				this.groupBox19, this.btnKeyAdd, this.btnKeyDel, this.btnKeyUpLoad, this.btnKeyDownLoad,
+				this.btnKeyImportExcel, this.btnKeyExportExcel});
+			this.panKeys.Dock = DockStyle.Bottom;
+			this.panKeys.Name = "panKeys";
+			this.panKeys.Size = new Size(430, 180);
+			this.groupBox19.Controls.AddRange(new Control[] {
+				this.label26, this.lblKey, this.lblUser, this.txtbUser, this.chbUser});
+			this.groupBox19.Location = new Point(6, 4);
+			this.groupBox19.Name = "groupBox19";
+			this.groupBox19.Size = new Size(220, 170);
+			this.groupBox19.Text = "Ключ";
+			this.label26.AutoSize = true;
+			this.label26.Location = new Point(8, 24);
+			this.label26.Name = "label26";
+			this.label26.Text = "Код ключа:";
+			this.lblKey.AutoSize = true;
+			this.lblKey.Location = new Point(76, 24);
+			this.lblKey.Name = "lblKey";
+			this.lblKey.Text = "--";
+			this.lblUser.AutoSize = true;
+			this.lblUser.Location = new Point(8, 54);
+			this.lblUser.Name = "lblUser";
+			this.lblUser.Text = "Владелец:";
+			this.txtbUser.Location = new Point(76, 51);
+			this.txtbUser.Name = "txtbUser";
+			this.txtbUser.Size = new Size(136, 20);
+			this.txtbUser.TextChanged += new System.EventHandler(this.txtbUser_TextChanged);
+			this.chbUser.AutoSize = true;
+			this.chbUser.Location = new Point(10, 82);
+			this.chbUser.Name = "chbUser";
+			this.chbUser.Text = "Заблокирован";
+			this.chbUser.CheckedChanged += new System.EventHandler(this.chbUser_CheckedChanged);
+			this.btnKeyAdd.Location = new Point(232, 8);
+			this.btnKeyAdd.Name = "btnKeyAdd";
+			this.btnKeyAdd.Size = new Size(190, 23);
+			this.btnKeyAdd.Enabled = false;
+			this.btnKeyAdd.Text = "Добавить";
+			this.btnKeyAdd.Click += new System.EventHandler(this.btnKeyAdd_Click);
+			this.btnKeyDel.Location = new Point(232, 35);
+			this.btnKeyDel.Name = "btnKeyDel";
+			this.btnKeyDel.Size = new Size(190, 23);
+			this.btnKeyDel.Text = "Удалить";
+			this.btnKeyDel.Click += new System.EventHandler(this.btnKeyDel_Click);
+			this.btnKeyUpLoad.Location = new Point(232, 62);
+			this.btnKeyUpLoad.Name = "btnKeyUpLoad";
+			this.btnKeyUpLoad.Size = new Size(190, 23);
+			this.btnKeyUpLoad.Text = "Записать в контроллер";
+			this.btnKeyUpLoad.Click += new System.EventHandler(this.btnKeyUpLoad_Click);
+			this.btnKeyDownLoad.Location = new Point(232, 89);
+			this.btnKeyDownLoad.Name = "btnKeyDownLoad";
+			this.btnKeyDownLoad.Size = new Size(190, 23);
+			this.btnKeyDownLoad.Text = "Считать из контроллера";
+			this.btnKeyDownLoad.Click += new System.EventHandler(this.btnKeyDownLoad_Click);
+			this.btnKeyImportExcel.Location = new Point(232, 116);
+			this.btnKeyImportExcel.Name = "btnKeyImportExcel";
+			this.btnKeyImportExcel.Size = new Size(190, 23);
+			this.btnKeyImportExcel.Text = "Импорт из Excel";
+			this.btnKeyImportExcel.Click += new System.EventHandler(this.btnKeyImportExcel_Click);
+			this.btnKeyExportExcel.Location = new Point(232, 143);
+			this.btnKeyExportExcel.Name = "btnKeyExportExcel";
+			this.btnKeyExportExcel.Size = new Size(190, 23);
+			this.btnKeyExportExcel.Text = "Экспорт в Excel";
+			this.btnKeyExportExcel.Click += new System.EventHandler(this.btnKeyExportExcel_Click);
+			this.label6.Dock = DockStyle.Top;
+			this.label6.Name = "label6";
+			this.label6.Size = new Size(430, 28);
+			this.label6.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label6.Text = "Ключи";
+			// tabMonitoring
+			this.tabMonitoring.Controls.Add(this.panel9);
+			this.tabMonitoring.Name = "tabMonitoring";
+			this.tabMonitoring.Text = "Мониторинг";
+			this.panel9.Controls.AddRange(new Control[] {
+				this.dataGridViewMon, this.panel15, this.label7});
+			this.panel9.Dock = DockStyle.Fill;
+			this.panel9.Name = "panel9";
+			this.dataGridViewMon.Dock = DockStyle.Fill;
+			this.dataGridViewMon.Name = "dataGridViewMon";
+			this.dataGridViewMon.AllowUserToAddRows = false;
+			this.dataGridViewMon.CellFormatting += new DataGridViewCellFormattingEventHandler(this.dataGridViewLMon_CellFormatting);
+			this.panel15.Controls.Add(this.btnMonLogClear);
+			this.panel15.Dock = DockStyle.Bottom;
+			this.panel15.Name = "panel15";
+			this.panel15.Size = new Size(430, 36);
+			this.btnMonLogClear.Location = new Point(8, 6);
+			this.btnMonLogClear.Name = "btnMonLogClear";
+			this.btnMonLogClear.Size = new Size(100, 23);
+			this.btnMonLogClear.Text = "Очистить";
+			this.btnMonLogClear.Click += new System.EventHandler(this.btnMonLogClear_Click);
+			this.label7.Dock = DockStyle.Top;
+			this.label7.Name = "label7";
+			this.label7.Size = new Size(430, 28);
+			this.label7.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label7.Text = "Мониторинг событий";
+			// tabLogs
+			this.tabLogs.Controls.Add(this.panel10);
+			this.tabLogs.Name = "tabLogs";
+			this.tabLogs.Text = "Журнал";
+			this.panel10.Controls.AddRange(new Control[] {
+				this.panel13, this.panel14, this.label8});
+			this.panel10.Dock = DockStyle.Fill;
+			this.panel10.Name = "panel10";
+			this.panel13.Controls.Add(this.dataGridViewLog);
+			this.panel13.Dock = DockStyle.Fill;
+			this.panel13.Name = "panel13";
+			this.dataGridViewLog.Dock = DockStyle.Fill;
+			this.dataGridViewLog.Name = "dataGridViewLog";
+			this.dataGridViewLog.AllowUserToAddRows = false;
+			this.dataGridViewLog.CellFormatting += new DataGridViewCellFormattingEventHandler(this.dataGridViewLog_CellFormatting);
+			this.panel14.Controls.AddRange(new Control[] {
+				this.btnLogLoad, this.btnLogErase, this.btnLogSave});
+			this.panel14.Dock = DockStyle.Bottom;
+			this.panel14.Name = "panel14";
+			this.panel14.Size = new Size(430, 36);
+			this.btnLogLoad.Location = new Point(8, 6);
+			this.btnLogLoad.Name = "btnLogLoad";
+			this.btnLogLoad.Size = new Size(128, 23);
+			this.btnLogLoad.Text = "Считать журнал";
+			this.btnLogLoad.Click += new System.EventHandler(this.btnLogLoad_Click);
+			this.btnLogErase.Location = new Point(142, 6);
+			this.btnLogErase.Name = "btnLogErase";
+			this.btnLogErase.Size = new Size(128, 23);
+			this.btnLogErase.Text = "Стереть журнал";
+			this.btnLogErase.Click += new System.EventHandler(this.btnLogErase_Click);
+			this.btnLogSave.Location = new Point(276, 6);
+			this.btnLogSave.Name = "btnLogSave";
+			this.btnLogSave.Size = new Size(128, 23);
+			this.btnLogSave.Text = "Сохранить журнал";
+			this.btnLogSave.Click += new System.EventHandler(this.btnLogSave_Click);
+			this.label8.Dock = DockStyle.Top;
+			this.label8.Name = "label8";
+			this.label8.Size = new Size(430, 28);
+			this.label8.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label8.Text = "Журнал событий";
+			// tabShleifStatus
+			this.tabShleifStatus.Controls.Add(this.panel18);
+			this.tabShleifStatus.Name = "tabShleifStatus";
+			this.tabShleifStatus.Text = "Состояние шлейфов";
+			this.panel18.Controls.AddRange(new Control[] {
+				this.panel19, this.label14});
+			this.panel18.Dock = DockStyle.Fill;
+			this.panel18.Name = "panel18";
+			this.panel19.Controls.AddRange(new Control[] {
+				this.groupBox7, this.groupBox8, this.groupBox12, this.panel20});
+			this.panel19.Dock = DockStyle.Fill;
+			this.panel19.Name = "panel19";
+			this.groupBox7.Controls.AddRange(new Control[] {
+				this.aGauge0, this.ledBulb0, this.lblShl0});
+			this.groupBox7.Location = new Point(6, 6);
+			this.groupBox7.Name = "groupBox7";
+			this.groupBox7.Size = new Size(134, 190);
+			this.groupBox7.Text = "Шлейф 1";
+			this.aGauge0.Location = new Point(4, 18);
+			this.aGauge0.Name = "aGauge0";
+			this.aGauge0.Size = new Size(126, 126);
+			this.aGauge0.MinValue = 0F;
+			this.aGauge0.MaxValue = 100F;
+			this.aGauge0.Tag = "0";
+			aGaugeLabel1.Name = "GaugeLabel1";
+			aGaugeLabel1.Position = new Point(38, 92);
+			aGaugeLabel1.Text = "0,00k";
+			this.aGauge0.GaugeLabels.Add(aGaugeLabel1);
+			this.aGauge0.GaugeRanges.Add(new AGaugeRange(Color.Blue, 0F, 3F) { Name = "KZ0" });
+			this.aGauge0.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 3F, 15F) { Name = "Alert0" });
+			this.aGauge0.GaugeRanges.Add(new AGaugeRange(Color.Green, 15F, 30F) { Name = "Norm0" });
+			this.aGauge0.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 30F, 45F) { Name = "Alert2" });
+			this.aGauge0.GaugeRanges.Add(new AGaugeRange(Color.Orange, 45F, 60F) { Name = "Dat20" });
+			this.aGauge0.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 60F, 80F) { Name = "Alert4" });
+			this.aGauge0.GaugeRanges.Add(new AGaugeRange(Color.Red, 80F, 1000F) { Name = "Break0" });
+			this.aGauge0.ValueChanged += new System.EventHandler(this.aGauge_ValueChanged);
+			this.aGauge0.ValueInRangeChanged += new System.EventHandler<ValueInRangeChangedEventArgs>(this.aGauge_ValueInRangeChanged);
+			this.ledBulb0.Location = new Point(10, 156);
+			this.ledBulb0.Name = "ledBulb0";
+			this.ledBulb0.Size = new Size(20, 20);
+			this.ledBulb0.Color = Color.Gray;
+			this.ledBulb0.Tag = "0";
+			this.lblShl0.AutoSize = true;
+			this.lblShl0.Location = new Point(36, 160);
+			this.lblShl0.Name = "lblShl0";
+			this.lblShl0.Tag = "0";
+			this.lblShl0.Text = "---";
+			this.groupBox8.Controls.AddRange(new Control[] {
+				this.aGauge1, this.ledBulb1, this.lblShl1});
+			this.groupBox8.Location = new Point(146, 6);
+			this.groupBox8.Name = "groupBox8";
+			this.groupBox8.Size = new Size(134, 190);
+			this.groupBox8.Text = "Шлейф 2";
+			this.aGauge1.Location = new Point(4, 18);
+			this.aGauge1.Name = "aGauge1";
+			this.aGauge1.Size = new Size(126, 126);
+			this.aGauge1.MinValue = 0F;
+			this.aGauge1.MaxValue = 100F;
+			this.aGauge1.Tag = "1";
+			aGaugeLabel2.Name = "GaugeLabel1";
+			aGaugeLabel2.Position = new Point(38, 92);
+			aGaugeLabel2.Text = "0,00k";
+			this.aGauge1.GaugeLabels.Add(aGaugeLabel2);
+			this.aGauge1.GaugeRanges.Add(new AGaugeRange(Color.Blue, 0F, 3F) { Name = "KZ0" });
+			this.aGauge1.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 3F, 15F) { Name = "Alert0" });
+			this.aGauge1.GaugeRanges.Add(new AGaugeRange(Color.Green, 15F, 30F) { Name = "Norm0" });
+			this.aGauge1.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 30F, 45F) { Name = "Alert2" });
+			this.aGauge1.GaugeRanges.Add(new AGaugeRange(Color.Orange, 45F, 60F) { Name = "Dat20" });
+			this.aGauge1.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 60F, 80F) { Name = "Alert4" });
+			this.aGauge1.GaugeRanges.Add(new AGaugeRange(Color.Red, 80F, 1000F) { Name = "Break0" });
+			this.aGauge1.ValueChanged += new System.EventHandler(this.aGauge_ValueChanged);
+			this.aGauge1.ValueInRangeChanged += new System.EventHandler<ValueInRangeChangedEventArgs>(this.aGauge_ValueInRangeChanged);
+			this.ledBulb1.Location = new Point(10, 156);
+			this.ledBulb1.Name = "ledBulb1";
+			this.ledBulb1.Size = new Size(20, 20);
+			this.ledBulb1.Color = Color.Gray;
+			this.ledBulb1.Tag = "1";
+			this.lblShl1.AutoSize = true;
+			this.lblShl1.Location = new Point(36, 160);
+			this.lblShl1.Name = "lblShl1";
+			this.lblShl1.Tag = "1";
+			this.lblShl1.Text = "---";
+			this.groupBox12.Controls.AddRange(new Control[] {
+				this.aGauge2, this.ledBulb2, this.lblShl2});
+			this.groupBox12.Location = new Point(286, 6);
+			this.groupBox12.Name = "groupBox12";
+			this.groupBox12.Size = new Size(134, 190);
+			this.groupBox12.Text = "Шлейф 3";
+			this.aGauge2.Location = new Point(4, 18);
+			this.aGauge2.Name = "aGauge2";
+			this.aGauge2.Size = new Size(126, 126);
+			this.aGauge2.MinValue = 0F;
+			this.aGauge2.MaxValue = 100F;
+			this.aGauge2.Tag = "2";
+			aGaugeLabel3.Name = "GaugeLabel1";
+			aGaugeLabel3.Position = new Point(38, 92);
+			aGaugeLabel3.Text = "0,00k";
+			this.aGauge2.GaugeLabels.Add(aGaugeLabel3);
+			this.aGauge2.GaugeRanges.Add(new AGaugeRange(Color.Blue, 0F, 3F) { Name = "KZ0" });
+			this.aGauge2.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 3F, 15F) { Name = "Alert0" });
+			this.aGauge2.GaugeRanges.Add(new AGaugeRange(Color.Green, 15F, 30F) { Name = "Norm0" });
+			this.aGauge2.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 30F, 45F) { Name = "Alert2" });
+			this.aGauge2.GaugeRanges.Add(new AGaugeRange(Color.Orange, 45F, 60F) { Name = "Dat20" });
+			this.aGauge2.GaugeRanges.Add(new AGaugeRange(Color.Yellow, 60F, 80F) { Name = "Alert4" });
+			this.aGauge2.GaugeRanges.Add(new AGaugeRange(Color.Red, 80F, 1000F) { Name = "Break0" });
+			this.aGauge2.ValueChanged += new System.EventHandler(this.aGauge_ValueChanged);
+			this.aGauge2.ValueInRangeChanged += new System.EventHandler<ValueInRangeChangedEventArgs>(this.aGauge_ValueInRangeChanged);
+			this.ledBulb2.Location = new Point(10, 156);
+			this.ledBulb2.Name = "ledBulb2";
+			this.ledBulb2.Size = new Size(20, 20);
+			this.ledBulb2.Color = Color.Gray;
+			this.ledBulb2.Tag = "2";
+			this.lblShl2.AutoSize = true;
+			this.lblShl2.Location = new Point(36, 160);
+			this.lblShl2.Name = "lblShl2";
+			this.lblShl2.Tag = "2";
+			this.lblShl2.Text = "---";
+			this.panel20.Controls.AddRange(new Control[] {
+				this.lblAdcSrc, this.trackBar1});
+			this.panel20.Dock = DockStyle.Bottom;
+			this.panel20.Name = "panel20";
+			this.panel20.Size = new Size(430, 90);
+			this.lblAdcSrc.AutoSize = true;
+			this.lblAdcSrc.Location = new Point(8, 6);
+			this.lblAdcSrc.Name = "lblAdcSrc";
+			this.lblAdcSrc.Text = "АЦП: ---";
+			this.trackBar1.Location = new Point(4, 28);
+			this.trackBar1.Name = "trackBar1";
+			this.trackBar1.Size = new Size(416, 45);
+			this.trackBar1.Maximum = 100;
+			this.trackBar1.TickFrequency = 5;
+			this.toolTip1.SetToolTip(this.trackBar1, "Тест: положение стрелки шлейфа 3");
+			this.trackBar1.Scroll += new System.EventHandler(this.trackBar1_Scroll);
+			this.label14.Dock = DockStyle.Top;
+			this.label14.Name = "label14";
+			this.label14.Size = new Size(430, 28);
+			this.label14.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold);
+			this.label14.Text = "Состояние шлейфов";
+			// tabUpdate
+			this.tabUpdate.Controls.Add(this.panel21);
+			this.tabUpdate.Name = "tabUpdate";
+			this.tabUpdate.Text = "Обновление";
+			this.panel21.Controls.Add(this.groupBox21);
+			this.panel21.Dock = DockStyle.Fill;
+			this.panel21.Name = "panel21";
+			this.groupBox21.Controls.AddRange(new Control[] {
+				this.label23, this.lblFileFirmware, this.btnFirmwareOpenFile, this.btnUpdate,
+				this.btnGetUpdate, this.label24, this.progBarUpdate});
+			this.groupBox21.Location = new Point(8, 8);
+			this.groupBox21.Name = "groupBox21";
+			this.groupBox21.Size = new Size(410, 150);
+			this.groupBox21.Text = "Обновление прошивки";
+			this.label23.AutoSize = true;
+			this.label23.Location = new Point(10, 24);
+			this.label23.Name = "label23";
+			this.label23.Text = "Файл прошивки:";
+			this.lblFileFirmware.AutoSize = true;
+			this.lblFileFirmware.Location = new Point(124, 24);
+			this.lblFileFirmware.Name = "lblFileFirmware";
+			this.lblFileFirmware.Text = "---";
+			this.btnFirmwareOpenFile.Location = new Point(10, 48);
+			this.btnFirmwareOpenFile.Name = "btnFirmwareOpenFile";
+			this.btnFirmwareOpenFile.Size = new Size(120, 23);
+			this.btnFirmwareOpenFile.Text = "Выбрать файл...";
+			this.btnFirmwareOpenFile.Click += new System.EventHandler(this.btnFirmwareOpenFile_Click);
+			this.btnUpdate.Location = new Point(136, 48);
+			this.btnUpdate.Name = "btnUpdate";
+			this.btnUpdate.Size = new Size(100, 23);
+			this.btnUpdate.Text = "Обновить";
+			this.btnUpdate.Click += new System.EventHandler(this.btnUpdate_Click);
+			this.btnGetUpdate.Location = new Point(242, 48);
+			this.btnGetUpdate.Name = "btnGetUpdate";
+			this.btnGetUpdate.Size = new Size(150, 23);
+			this.btnGetUpdate.Text = "Поиск обновлений";
+			this.btnGetUpdate.Click += new System.EventHandler(this.btnGetUpdate_Click);
+			this.label24.AutoSize = true;
+			this.label24.Location = new Point(10, 90);
+			this.label24.Name = "label24";
+			this.label24.Text = "Ход обновления:";
+			this.progBarUpdate.Location = new Point(10, 110);
+			this.progBarUpdate.Name = "progBarUpdate";
+			this.progBarUpdate.Size = new Size(390, 20);
+			// openFileDialog1
+			this.openFileDialog1.FileName = "";
+			// frmConfig
+			this.AutoScaleMode = AutoScaleMode.None;
+			this.ClientSize = new Size(664, 511);
+			this.Controls.Add(this.splitContainer1);
+			this.Controls.Add(this.statusStrip1);
+			this.Controls.Add(this.toolStrip1);
+			this.Controls.Add(this.menuStrip1);
+			this.MainMenuStrip = this.menuStrip1;
+			this.Name = "frmConfig";
+			this.StartPosition = FormStartPosition.Manual;
+			this.Text = "zConfig";
+			this.FormClosing += new FormClosingEventHandler(this.frmConfigurator_FormClosing);
+			this.Load += new System.EventHandler(this.frmConfigurator_Load);
+			((System.ComponentModel.ISupportInitialize)(this.trackBarTimeWork)).EndInit();
+			((System.ComponentModel.ISupportInitialize)(this.dGVKeys)).EndInit();
+			((System.ComponentModel.ISupportInitialize)(this.dataGridViewMon)).EndInit();
+			((System.ComponentModel.ISupportInitialize)(this.dataGridViewLog)).EndInit();
+			((System.ComponentModel.ISupportInitialize)(this.trackBar1)).EndInit();
+			this.menuStrip1.ResumeLayout(false);
+			this.menuStrip1.PerformLayout();
+			this.toolStrip1.ResumeLayout(false);
+			this.toolStrip1.PerformLayout();
+			this.statusStrip1.ResumeLayout(false);
+			this.statusStrip1.PerformLayout();
+			this.splitContainer1.Panel1.ResumeLayout(false);
+			this.splitContainer1.Panel2.ResumeLayout(false);
+			this.splitContainer1.ResumeLayout(false);
+			this.panPages.ResumeLayout(false);
+			this.tabMenu.ResumeLayout(false);
+			this.ResumeLayout(false);
+			this.PerformLayout();
+		}
 
-        private NetWake Net;
-
-        private System.Windows.Forms.ToolStripStatusLabel ts_status;
-        private System.Windows.Forms.DataGridView dataGridViewMon;
-        private System.Windows.Forms.DataGridView dataGridViewLog;
-        private System.Windows.Forms.AGauge aGauge2;
-        private System.Windows.Forms.TrackBar trackBar1;
-
-        public TGSetup GSetup;
-        private uint pozmon;
-        private evnt_t eventData;
-        #endregion
-    }
+		#endregion
+	}
 }

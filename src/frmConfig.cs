@@ -377,8 +377,7 @@ namespace zConfig
 
         public static void DoEvents()
         {
-            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background,
-                new EmptyDelegate(delegate { }));
+            Application.DoEvents();
         }       
 
         public frmConfig()
@@ -605,14 +604,11 @@ namespace zConfig
         }
         void GetAdc(UInt16[] adc)
         {
-            // The division is integer division done before the float cast, so the fraction is
-            // lost: 1234 gives 12, not 12.34.
-            aGauge0.Value = (float)(adc[0] / 100);
-            aGauge1.Value = (float)(adc[1] / 100);
-            aGauge2.Value = (float)(adc[2] / 100);
-            // Invoke at Background priority returns only after queued dispatcher work of higher
-            // priority has run, so the new gauge values get a chance to take effect before the
-            // next reading.
+            aGauge0.Value = adc[0] / 100f;
+            aGauge1.Value = adc[1] / 100f;
+            aGauge2.Value = adc[2] / 100f;
+            // Pending window messages are processed, so the new gauge values get a chance to take
+            // effect before the next reading.
             DoEvents();
         }
 

@@ -45,12 +45,12 @@ public evnt_t() {
                         col = Color.GhostWhite
                 };
             }
-            // Codes 67 only lands here (c > 66 and not > 67), giving index 0 of z5event0 after
+            // Codes 67 only lands here (c > 66 and not > 67), giving index 0 of z5event1 after
             // subtracting 67.
             if (c > 2 + (16 * 4)) {
                 c -= 3 + (16 * 4);
-                ret.str = z5event0[c].str;
-                ret.col = z5event0[c].col;
+                ret.str = z5event1[c].str;
+                ret.col = z5event1[c].col;
             } else if (c > 3) {
                 c -= 4;
                 // Codes 4..66 are zone events: after removing the 4 device codes, the high nibble

@@ -12,6 +12,14 @@ namespace zConfig.Properties {
                 return defaultInstance;
             }
         }
+
+        // Mono saves a setting that was only read as an empty value: every setting is set before saving.
+        public override void Save() {
+            foreach (global::System.Configuration.SettingsProperty p in this.Properties) {
+                this[p.Name] = this[p.Name];
+            }
+            base.Save();
+        }
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
