@@ -10,7 +10,7 @@ namespace zConfig
     /// <summary>
     /// Настройки контроллера: файл XML и двоичный образ для команд 18 и 19.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
     public class TGSetup
     {
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]

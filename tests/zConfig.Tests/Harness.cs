@@ -53,6 +53,7 @@ namespace zConfig.Tests
             if (!proc.HasExited)
                 proc.Kill();
             proc.WaitForExit();
+            File.Delete(Port);
         }
     }
 
