@@ -559,7 +559,6 @@ namespace zConfig
         {
             Properties.Settings.Default.split1Widh = this.splitContainer1.SplitterDistance;
             Properties.Settings.Default.formState = this.WindowState;
-            Properties.Settings.Default.strSettingFileName = tsFileConfig.Text;
 
             if (this.WindowState == FormWindowState.Normal)
             {
