@@ -692,7 +692,7 @@ namespace zConfig
         private void dGVKeys_RowHeaderMouseClick(object sender, DataGridViewCellMouseEventArgs e)
         {
             DataGridView dv = sender as DataGridView;
-            int max = dv.Rows.Count - 1;
+            int max = dv.Rows.Count - (dv.AllowUserToAddRows ? 1 : 0);
             if (e.RowIndex < 0 || e.RowIndex >= max) return;
 
             IDrow = e.RowIndex;
@@ -734,7 +734,7 @@ namespace zConfig
         {
            
             DataGridView dv = sender as DataGridView;
-            int max=dv.Rows.Count - 1;
+            int max=dv.Rows.Count - (dv.AllowUserToAddRows ? 1 : 0);
             if (e.RowIndex < 0 || e.RowIndex >= max) return;
 
             IDrow = e.RowIndex;

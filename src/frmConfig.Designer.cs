@@ -1530,6 +1530,7 @@ namespace zConfig
                 this.dGVKeys, this.panKeys});
             this.panel12.Dock = DockStyle.Fill;
             this.panel12.Name = "panel12";
+            this.dGVKeys.AllowUserToAddRows = false;
             this.dGVKeys.Dock = DockStyle.Fill;
             this.dGVKeys.Name = "dGVKeys";
             this.dGVKeys.CellClick += new DataGridViewCellEventHandler(this.dGVKeys_CellClick);

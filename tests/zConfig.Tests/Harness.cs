@@ -168,6 +168,8 @@ namespace zConfig.Tests
 
         public void Dispose()
         {
+            object net = Get<object>("Net");
+            net.GetType().GetProperty("eCom").SetValue(net, eComSta.Close);
             Form.Close();
             Form.Dispose();
             Dev.Dispose();
