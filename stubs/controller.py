@@ -1,5 +1,5 @@
 #!/usr/bin/python3
-# Stand-in for the controller on the RS-485 line (see /work/shared/protocol.md): a plain model, not
+# Stand-in for the controller on the RS-485 line (see ../shared/protocol.md): a plain model, not
 # firmware. It serves a pseudo-terminal linked at the path given as argument, keeps its state in
 # memory and answers every WAKE command from it. Console lines on stdin:
 #   key XX-XX-XX-XX-XX-XX-XX   event CODE [XX-XX-XX-XX-XX-XX-XX]   adc A B C
