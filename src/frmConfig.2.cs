@@ -596,10 +596,10 @@ namespace zConfig
                 btnKeyAdd.Enabled = false;
                 return;
             }
+            keyTmp = key;
             txtbUser.Text = "";
             lblKey.Text = KeyConvertToHex(key.id);
             chbUser.Checked = false;
-            keyTmp = key;
             btnKeyAdd.Enabled = true;
         }
         private void btnKeyDownLoad_Click(object sender, EventArgs e)

@@ -169,9 +169,12 @@ namespace zConfig.Tests
                 app.Get<CheckBox>("chbUser").Checked = true;
                 app.Click("btnKeyAdd");
                 Assert.Equal(new[] { K1 + "|Иванов|True" }, Rows(g));
+                typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(g, new object[] { new DataGridViewCellEventArgs(1, 0) });
                 app.Dev.Send("key " + K2);
                 App.Until(() => lbl.Text == K2);
                 Assert.Equal("|False", app.Get<TextBox>("txtbUser").Text + "|" + app.Get<CheckBox>("chbUser").Checked);
+                Assert.Equal(new[] { K1 + "|Иванов|True" }, Rows(g));
                 g.ClearSelection();
                 app.Dev.Send("key " + K1);
                 App.Until(() => g.Rows[0].Selected);
