@@ -1,6 +1,6 @@
 #!/usr/bin/python3
 # Stand-in for the controller on the RS-485 line (see ../shared/protocol.md): a plain model, not
-# firmware. It serves a pseudo-terminal linked at the path given as argument, keeps its state in
+# firmware. It serves a pseudo-terminal linked at the paths given as arguments, keeps its state in
 # memory and answers every WAKE command from it. Console lines on stdin:
 #   key XX-XX-XX-XX-XX-XX-XX   event CODE [XX-XX-XX-XX-XX-XX-XX]   adc A B C
 import argparse, os, select, signal, struct, sys, time, tty
@@ -200,19 +200,23 @@ class Receiver:  # unstuffs bytes and returns complete frames as (adr, cmd, data
 
 def main():
     ap = argparse.ArgumentParser(description='controller stand-in')
-    ap.add_argument('link', help='path of the symlink to the pseudo-terminal, e.g. ./COM4')
+    ap.add_argument('link', nargs='+', help='symlinks to the pseudo-terminal, e.g. ./COM4 /dev/ttyUSB0')
     ap.add_argument('--address', type=int, default=1)
     ap.add_argument('--version', default='1.0.3')
     a = ap.parse_args()
     dev = Controller(a.address, a.version)
     master, slave = os.openpty()           # the slave stays open so reads never fail with EIO
     tty.setraw(slave)
-    if os.path.islink(a.link):
-        os.unlink(a.link)
-    os.symlink(os.ttyname(slave), a.link)
+    for link in a.link:
+        if os.path.islink(link):
+            os.unlink(link)
+        try:
+            os.symlink(os.ttyname(slave), link)
+        except OSError as e:
+            print('cannot link %s: %s' % (link, e), flush=True)
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     print('controller address %d version %s on %s -> %s'
-          % (dev.address, a.version, a.link, os.ttyname(slave)), flush=True)
+          % (dev.address, a.version, ', '.join(a.link), os.ttyname(slave)), flush=True)
     rx, inputs, text = Receiver(), [master, 0], b''
     try:
         while True:
@@ -241,8 +245,9 @@ def main():
                     if reply is not None:
                         os.write(master, frame(adr, cmd, reply))
     finally:
-        if os.path.islink(a.link) and os.readlink(a.link) == os.ttyname(slave):
-            os.unlink(a.link)
+        for link in a.link:
+            if os.path.islink(link) and os.readlink(link) == os.ttyname(slave):
+                os.unlink(link)
 
 
 if __name__ == '__main__':

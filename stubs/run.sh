@@ -4,7 +4,8 @@
 # updates.example to 127.0.0.1 and starts the update server (pyftpdlib on port 21, folder stubs/ftp).
 #   bash stubs/run.sh CMD ARGS...  runs CMD (under xvfb-run when there is no DISPLAY), exits with its status
 #   bash stubs/run.sh              builds the program and starts it with the controller stand-in
-#                                  on ./COM4, which takes its console commands from this terminal
+#                                  on ./COM4 and /dev/ttyUSB0 (a name that Mono's port list shows),
+#                                  which takes its console commands from this terminal
 set -u
 cd "$(dirname "$(readlink -f "${BASH_SOURCE[0]}")")/.." || exit 1
 out=stubs/out
@@ -38,7 +39,7 @@ if [ $# -gt 0 ]; then
 fi
 
 dotnet build src/zConfig.csproj || exit $?
-/usr/bin/python3 stubs/controller.py ./COM4 <&0 &
+/usr/bin/python3 stubs/controller.py ./COM4 /dev/ttyUSB0 <&0 &
 pids+=($!)
-for _ in $(seq 50); do [ -L COM4 ] && break; sleep 0.1; done
+for _ in $(seq 50); do [ -L /dev/ttyUSB0 ] && break; sleep 0.1; done
 "${x[@]}" mono src/bin/Debug/net48/zConfig.exe

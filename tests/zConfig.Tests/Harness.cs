@@ -21,13 +21,14 @@ namespace zConfig.Tests
         readonly Process proc;
         readonly StringBuilder log = new StringBuilder();
 
-        public Device(string options = "")
+        /// <param name="link">a further link to the pseudo-terminal, made after Port</param>
+        public Device(string link = "")
         {
-            proc = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{Root}/stubs/controller.py {Port} {options}")
+            proc = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{Root}/stubs/controller.py {Port} {link}")
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
             proc.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             proc.BeginOutputReadLine();
-            for (int i = 0; i < 100 && !File.Exists(Port); i++)
+            for (int i = 0; i < 100 && !File.Exists(link == "" ? Port : link); i++)
                 Thread.Sleep(50);
         }
 
@@ -51,9 +52,8 @@ namespace zConfig.Tests
         public void Dispose()
         {
             if (!proc.HasExited)
-                proc.Kill();
+                Process.Start("kill", proc.Id.ToString()).WaitForExit(); // the stand-in removes its links
             proc.WaitForExit();
-            File.Delete(Port);
         }
     }
 
@@ -65,13 +65,14 @@ namespace zConfig.Tests
         public readonly Device Dev;
         public readonly frmConfig Form;
 
-        public App(string options = "")
+        /// <param name="port">the saved port, when not the stand-in's Port</param>
+        public App(string link = "", string port = null)
         {
-            Dev = new Device(options);
-            Properties.Settings.Default.PortName = Dev.Port;
+            Dev = new Device(link);
+            Properties.Settings.Default.PortName = port ?? Dev.Port;
             Form = new frmConfig();
             Form.Show();
-            Until(() => Status == "Обмен данными.");
+            Until(() => Status == (port == null ? "Обмен данными." : "Открытие порта..."));
         }
 
         public T Get<T>(string name)

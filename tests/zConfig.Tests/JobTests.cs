@@ -90,18 +90,16 @@ namespace zConfig.Tests
         [Fact]
         public void J03_ChoosePort_SavesAndReopens()
         {
-            using (var app = new App())
+            // saved from an earlier run: a port without a device
+            using (var app = new App("/dev/ttyUSB0", Path.Combine(Path.GetTempPath(), "zc-none")))
             {
                 var ports = ((ToolStripMenuItem)app.Get<MenuStrip>("menuStrip1").Items[1]).DropDownItems;
-                EventHandler change = app.Get<NetWake>("Net").ComChange;
-                ToolStripItem missing = ports.Add(app.Dev.Port + "x", null, change), dev = ports.Add(app.Dev.Port, null, change);
                 var com = app.Get<ToolStripStatusLabel>("toolStripStatusLblCom");
-                missing.PerformClick();
                 App.Pump(1500);
-                Assert.Equal(missing.Text + "|Открытие порта...|---", S.PortName + "|" + app.Status + "|" + com.Text);
-                dev.PerformClick();
+                Assert.Equal("Открытие порта...", app.Status);
+                ports.Cast<ToolStripItem>().Single(i => i.Text == "/dev/ttyUSB0").PerformClick();
                 App.Until(() => app.Status == "Обмен данными.", 15000);
-                Assert.Equal(app.Dev.Port + "|" + app.Dev.Port, S.PortName + "|" + com.Text);
+                Assert.Equal("/dev/ttyUSB0|/dev/ttyUSB0", S.PortName + "|" + com.Text);
             }
         }
 
