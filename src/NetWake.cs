@@ -67,6 +67,8 @@ namespace zConfig
                 timerOnTik = false;
                
                 dispatcherTimer.Stop();
+                // No exchange on this tick: a state change would start the timer again.
+                return;
             }
             byte[] data = null, dataRx;
             int result = -1;
@@ -103,7 +105,7 @@ namespace zConfig
 
                         result = Protocol.TxRxFrame(frm.adr, 6, ref data, out dataRx, 200);
                         // Version bytes are shown in reverse order, e.g. 3,2,1 -> "1.2.3".
-                        if (result >= 3) {
+                        if (result >= 4) {
                             frm.VerFW.Text = $"{dataRx[2]}.{dataRx[1]}.{dataRx[0]}";
                             BitConverter.ToInt32(dataRx, 0);
                             eCom = eComSta.Pool;
@@ -154,9 +156,9 @@ namespace zConfig
                                 // Each channel is 2 bytes; voltage is turned into resistance with
                                 // an 1800 ohm reference to 8.5 V, e.g. 4.25 V gives 1800.
                                 f_adc = BitConverter.ToUInt16(dataRx, i * 2) * AdcToV;
-                                // A reading at or above VOP_SHLF makes the divisor zero or
-                                // negative; the cast then yields no meaningful resistance.
-                                adc[i] = (UInt16)(f_adc / ((VOP_SHLF - f_adc) / 1800));
+                                // A reading at or above VOP_SHLF, or a resistance past the
+                                // UInt16 range, gives the largest value (an open loop).
+                                adc[i] = (UInt16)(f_adc < VOP_SHLF ? Math.Min(f_adc / ((VOP_SHLF - f_adc) / 1800), UInt16.MaxValue) : UInt16.MaxValue);
 
                             }
                             frm.funGetAdc(adc);

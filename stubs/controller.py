@@ -25,9 +25,10 @@ def key_bytes(text):  # "XX-..-XX" = bytes 0..6 of the little-endian uint64
 
 
 class Controller:
-    def __init__(self, address, version):
+    def __init__(self, address, version, version_bytes=4):
         self.address = address
         self.version = [int(x) for x in version.split('.')]  # major, minor, build
+        self.version_bytes = version_bytes  # length of the CMD 6 reply
         self.clock_offset = 0.0
         self.queue, self.log = [], []      # 16-byte event records
         self.log_pos = 0                   # next record for CMD 24
@@ -87,7 +88,7 @@ class Controller:
             return b''
         if cmd == 6 and len(d) >= 4:
             self.clock_offset = struct.unpack('<I', d[:4])[0] - time.time()
-            return bytes([self.version[2], self.version[1], self.version[0], 0])
+            return bytes([self.version[2], self.version[1], self.version[0], 0])[:self.version_bytes]
         if cmd == 7:
             print('log saved (%d records)' % len(self.log), flush=True)
             return b''
@@ -203,8 +204,9 @@ def main():
     ap.add_argument('link', nargs='+', help='symlinks to the pseudo-terminal, e.g. ./COM4 /dev/ttyUSB0')
     ap.add_argument('--address', type=int, default=1)
     ap.add_argument('--version', default='1.0.3')
+    ap.add_argument('--version-bytes', type=int, default=4, help='bytes of the version reply (CMD 6)')
     a = ap.parse_args()
-    dev = Controller(a.address, a.version)
+    dev = Controller(a.address, a.version, a.version_bytes)
     master, slave = os.openpty()           # the slave stays open so reads never fail with EIO
     tty.setraw(slave)
     for link in a.link:

@@ -22,9 +22,10 @@ namespace zConfig.Tests
         readonly StringBuilder log = new StringBuilder();
 
         /// <param name="link">a further link to the pseudo-terminal, made after Port</param>
-        public Device(string link = "")
+        /// <param name="options">further options of the stand-in</param>
+        public Device(string link = "", string options = "")
         {
-            proc = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{Root}/stubs/controller.py {Port} {link}")
+            proc = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{Root}/stubs/controller.py {Port} {link} {options}")
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
             proc.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             proc.BeginOutputReadLine();
@@ -66,13 +67,14 @@ namespace zConfig.Tests
         public readonly frmConfig Form;
 
         /// <param name="port">the saved port, when not the stand-in's Port</param>
-        public App(string link = "", string port = null)
+        /// <param name="status">the status to wait for, when not "Обмен данными."</param>
+        public App(string link = "", string port = null, string options = "", string status = "Обмен данными.")
         {
-            Dev = new Device(link);
+            Dev = new Device(link, options);
             Properties.Settings.Default.PortName = port ?? Dev.Port;
             Form = new frmConfig();
             Form.Show();
-            Until(() => Status == (port == null ? "Обмен данными." : "Открытие порта..."));
+            Until(() => Status == (port == null ? status : "Открытие порта..."));
         }
 
         public T Get<T>(string name)

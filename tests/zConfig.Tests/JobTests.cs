@@ -84,6 +84,22 @@ namespace zConfig.Tests
             {
                 Assert.Equal(app.Dev.Port, app.Get<ToolStripStatusLabel>("toolStripStatusLblCom").Text);
                 Assert.Equal("1.0.3", app.Get<ToolStripStatusLabel>("toolStripStatusLblVFW").Text);
+
+                // stopped while the version request succeeds: polling does not start again
+                var net = app.Get<NetWake>("Net");
+                net.eCom = eComSta.GetVer;
+                net.TimerStop();
+                App.Pump(300);
+                int seen = app.Dev.Log.Length;
+                App.Pump(1500);
+                Assert.Equal(seen, app.Dev.Log.Length);
+            }
+            // a version reply without its fourth byte is no version
+            using (var app = new App(options: "--version-bytes 3", status: "Адрес не отвечает."))
+            {
+                App.Until(() => app.Dev.Log.Contains("-> [03 00 01]"));
+                App.Pump(300);
+                Assert.Equal("---", app.Get<ToolStripStatusLabel>("toolStripStatusLblVFW").Text);
             }
         }
 
