@@ -8,7 +8,7 @@ namespace zConfig
 		public byte Wake_Command;
         private Twake_data wake_rx = new Twake_data();
         private Twake_data wake_tx = new Twake_data();
-        private byte[] tx_buf = new byte[300];
+        private byte[] tx_buf = new byte[1 + 2 * (3 + 150 + 1)]; // FEND, then address, command, count, data and CRC, each stuffed to two bytes at most
         private int tx_ptr;
 
         public override int TxRxFrame(byte adr, byte cmd, ref byte[] DataOut, out byte[] DataIn, int To)
@@ -33,8 +33,11 @@ namespace zConfig
 
             TxFrame();
 
-            if (RxFrame(To) == true)
-                return -1;
+            // A late reply to an earlier request carries another command and is passed over.
+            do
+                if (RxFrame(To) == true)
+                    return -1;
+            while (Wake_Command != cmd);
 
             Array.Resize(ref DataIn, wake_rx.ByteCount);
             return wake_rx.ByteCount;

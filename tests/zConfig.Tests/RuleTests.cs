@@ -54,6 +54,11 @@ namespace zConfig.Tests
                     Assert.True(feed(Frame(w, 0, 18, reply)));
 
                     Assert.Equal(-1, w.TxRxFrame(9, 18, ref none, out rx, 300));
+
+                    // the reply to a request that timed out is not taken for the next request's
+                    Assert.Equal(-1, w.TxRxFrame(1, 4, ref none, out rx, 0));
+                    System.Threading.Thread.Sleep(300);
+                    Assert.Equal(data.Length, w.TxRxFrame(1, 18, ref none, out rx, 1000));
                 }
                 finally
                 {
