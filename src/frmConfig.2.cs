@@ -184,7 +184,7 @@ namespace zConfig
                 }
             }
 
-            if ((i <= 0))
+            if (!resetIsOk)
             {
                 throw new exceptProtocol("Нет ответа после сброса.");
             }
@@ -242,6 +242,7 @@ namespace zConfig
 
 
                     reader.BaseStream.Seek(0 + 16, SeekOrigin.Begin);
+                    fileLen -= 16;
                     progBarUpdate.Maximum = (int)((fileLen / 64) + 1);
 
                     while (fileLen != 0)

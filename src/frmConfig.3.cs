@@ -270,7 +270,11 @@ namespace zConfig
             {
                 resu = Net.Protocol.TxRxFrame(adr, 24, ref xbf, out inbuf, (int)msdly);
                 if (resu < 0)
+                {
+                    gframe.Close();
+                    ts_status.Text = inistr;
                     return;
+                }
                 // A zero-length reply means no more records, even if lCount is not yet 0.
                 if (resu == 0)
                     break;
