@@ -147,6 +147,8 @@ namespace zConfig
                 fp.prgMain.Value = 0;
                 fp.prgMain.Maximum=1024;
                 frmConfig.DoEvents();
+                try
+                {
 
                 StreamReader streamReader = new StreamReader(((FtpWebResponse)request.GetResponse()).GetResponseStream());
                 ItemInfo info = new ItemInfo();
@@ -190,8 +192,9 @@ namespace zConfig
                 serverUri = downloaduri + fname;
                  request = (FtpWebRequest)WebRequest.Create(serverUri);
                  request.Method = "RETR";
-                Stream response = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
-                FileStream fstream = File.Create(Path.Combine(Path.GetDirectoryName(Properties.Settings.Default.strFirmwareFileName), fname));
+                using (Stream response = ((FtpWebResponse)request.GetResponse()).GetResponseStream())
+                using (FileStream fstream = File.Create(Path.Combine(Path.GetDirectoryName(Properties.Settings.Default.strFirmwareFileName), fname)))
+                {
                 byte[] buffer = new byte[1024];
                     fp.lblStatus.Text = string.Format("Скачиваю прошивку {0}, размер - {1}", fname, size);
                     fp.prgMain.Maximum =  (int)size/(1024/4);
@@ -209,8 +212,13 @@ namespace zConfig
                 response.Close();
                 fstream.Close();
                 }
+                }
+                }
+                finally
+                {
                 fp.prgMain.Value=0;
                 fp.Close();
+                }
 
                 ((FtpWebResponse)request.GetResponse()).Close();
                 return newver;
@@ -229,8 +237,9 @@ namespace zConfig
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(serverUri);
                 request.Proxy = null;
                 request.Method = "RETR";
-                Stream response = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
-                FileStream fstream = File.Create(Path.Combine(Path.GetDirectoryName(Properties.Settings.Default.strFirmwareFileName), "version.txt"));
+                using (Stream response = ((FtpWebResponse)request.GetResponse()).GetResponseStream())
+                using (FileStream fstream = File.Create(Path.Combine(Path.GetDirectoryName(Properties.Settings.Default.strFirmwareFileName), "version.txt")))
+                {
                 byte[] buffer = new byte[1024];
                 int bytesSize;
                     do
@@ -242,6 +251,7 @@ namespace zConfig
                 
                 response.Close();
                 fstream.Close();
+                }
 
 
                 ((FtpWebResponse)request.GetResponse()).Close();
