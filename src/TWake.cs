@@ -8,7 +8,8 @@ namespace zConfig
 		public byte Wake_Command;
         private Twake_data wake_rx = new Twake_data();
         private Twake_data wake_tx = new Twake_data();
-        private byte[] tx_buf = new byte[1 + 2 * (3 + 150 + 1)]; // FEND, then address, command, count, data and CRC, each stuffed to two bytes at most
+        // FEND, then address, command, count, data and CRC, each stuffed to two bytes at most
+        private byte[] tx_buf = new byte[1 + 2 * (3 + 150 + 1)];
         private int tx_ptr;
 
         public override int TxRxFrame(byte adr, byte cmd, ref byte[] DataOut, out byte[] DataIn, int To)
