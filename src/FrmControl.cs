@@ -25,7 +25,7 @@ namespace zConfig
     class FrmControl
     {
         public delegate void delegateGetKey(W1Key key);
-        public delegate void delegatePutLog(byte cmd, uint time, ulong key);
+        public delegate void delegatePutLog(byte eventCode, uint time, ulong key);
         public delegate void delegateGetAdc(UInt16[] adc);
 
         public delegateGetKey funKey;

@@ -122,12 +122,12 @@ namespace zConfig
                             // The first byte of the event reply is the event code; timestamp
                             // starts at byte 4, key at byte 8, so the reply must be at least 16
                             // bytes.
-                            var e1_sh1 = dataRx[0];
+                            var eventCode = dataRx[0];
                             var timestamp = BitConverter.ToUInt32(dataRx,4);
                             var key = BitConverter.ToUInt64(dataRx,8);
-                            frm.putLOG(e1_sh1, timestamp, key);
+                            frm.putLOG(eventCode, timestamp, key);
                             Console.WriteLine("Shlf = 0x{0:X2},  Evnt = 0x{1:X2}",
-                                (e1_sh1 - 4) >> 4, (e1_sh1- 4) & 0x0f);
+                                (eventCode - 4) >> 4, (eventCode- 4) & 0x0f);
                             // Command 3 is sent after each logged event, before the next poll.
                             result = Protocol.TxRxFrame(frm.adr, 3,
                                 ref data, out dataRx, 200);
@@ -190,7 +190,7 @@ namespace zConfig
                 dispatcherTimer.Stop();
                 dispatcherTimer.Interval = 200;
                 _eCom = value;
-                int bypassDoEvent = 0;
+                bool bypassTimerStart = false;
                 switch (value) {
                     case eComSta.Close:
                         Protocol._serialPort.Close();
@@ -219,7 +219,7 @@ namespace zConfig
                     case eComSta.UpdateFlash:
                         frm.Status.Text = $"Обновление программы.";
                         // Flash update leaves the timer stopped so polling cannot interfere.
-                        bypassDoEvent = 1;
+                        bypassTimerStart = true;
                         break;
                     case eComSta.Pool:
                         frm.Status.Text = $"Обмен данными.";
@@ -241,7 +241,7 @@ namespace zConfig
                         break;
                 }
                 DoEvents();
-                if (bypassDoEvent == 0)
+                if (!bypassTimerStart)
                     dispatcherTimer.Start();
             }
         }

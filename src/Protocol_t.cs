@@ -5,9 +5,9 @@ namespace zConfig
 {
     public class exceptProtocol : ApplicationException
     {
-        public exceptProtocol(string spyName) : base(spyName ?? "") { }
+        public exceptProtocol(string message) : base(message ?? "") { }
 
-        public exceptProtocol(string spyName, Exception innerException) : base(spyName, innerException) { }
+        public exceptProtocol(string message, Exception innerException) : base(message, innerException) { }
     }
     public class Crc
     {

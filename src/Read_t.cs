@@ -7,9 +7,9 @@ namespace zConfig
 {
     class exceptNetRead : ApplicationException
     {
-        public exceptNetRead(string spyName) : base(spyName ?? "") { }
+        public exceptNetRead(string message) : base(message ?? "") { }
 
-        public exceptNetRead(string spyName, Exception innerException) : base(spyName, innerException) { }
+        public exceptNetRead(string message, Exception innerException) : base(message, innerException) { }
     }
 
 class __FUNCTION_

@@ -102,10 +102,10 @@ namespace zConfig
                 return false;
 
             // else read packet
-            byte Cm = wake_rx.PreviousByte;
+            byte prevByte = wake_rx.PreviousByte;
             wake_rx.PreviousByte = c;
             
-            if (Cm == 0xDB)
+            if (prevByte == 0xDB)
             {
                 if (c == 0xDD)
                 {

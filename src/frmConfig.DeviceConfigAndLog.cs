@@ -92,7 +92,7 @@ namespace zConfig
             byte adr = byte.Parse(GSetup.DeviceAdr);
 
             byte[] inbuf;
-            byte[] xbf = null;
+            byte[] outbuf = null;
 
             if (!Net.Protocol.IsPortOpen())
             {
@@ -104,10 +104,10 @@ namespace zConfig
             // edits.
             setSetupFromControls();
 
-            xbf = new byte[SerrializedStruct<TGSetup>.TypeSize()];
-            TGSetup.SaveStruct(ref xbf, GSetup);
+            outbuf = new byte[SerrializedStruct<TGSetup>.TypeSize()];
+            TGSetup.SaveStruct(ref outbuf, GSetup);
             // Command 19 counts as written only when the result is exactly 0.
-            if (Net.Protocol.TxRxFrame(adr, 19, ref xbf, out inbuf, (int)msdly) == 0)
+            if (Net.Protocol.TxRxFrame(adr, 19, ref outbuf, out inbuf, (int)msdly) == 0)
             {
                 MessageBox.Show("Конфигурация записана в устройство.");
             }
@@ -128,7 +128,7 @@ namespace zConfig
             byte adr = byte.Parse(GSetup.DeviceAdr);
 
             byte[] inbuf;
-            byte[] xbf = null;
+            byte[] outbuf = null;
 
             if (!Net.Protocol.IsPortOpen())
             {
@@ -137,7 +137,7 @@ namespace zConfig
             }
             ts_status.Text = "Извлекаю конфигурацию.";
             // Command 18 needs a positive reply length before GSetup is overwritten from inbuf.
-            if (Net.Protocol.TxRxFrame(adr, 18, ref xbf, out inbuf, (int)msdly) > 0)
+            if (Net.Protocol.TxRxFrame(adr, 18, ref outbuf, out inbuf, (int)msdly) > 0)
             {
                 TGSetup.ReadStruct(ref GSetup, inbuf);
                 setControlsFromSetup();
@@ -160,7 +160,7 @@ namespace zConfig
             byte adr = byte.Parse(GSetup.DeviceAdr);
 
             byte[] inbuf;
-            byte[] xbf = null;
+            byte[] outbuf = null;
 
             if (!Net.Protocol.IsPortOpen())
             {
@@ -177,7 +177,7 @@ namespace zConfig
             // Lets the progress window paint before the blocking serial exchange.
             DoEvents();
 
-            resu = Net.Protocol.TxRxFrame(adr, 20, ref xbf, out inbuf, (int)msdly);
+            resu = Net.Protocol.TxRxFrame(adr, 20, ref outbuf, out inbuf, (int)msdly);
             if (resu > 0)
             {
                 // Bytes 0–1 of the command 20 reply give the number of erase steps, which sets the
@@ -186,7 +186,7 @@ namespace zConfig
 
                 while (true)
                 {
-                    resu = Net.Protocol.TxRxFrame(adr, 21, ref xbf, out inbuf, (int)msdly);
+                    resu = Net.Protocol.TxRxFrame(adr, 21, ref outbuf, out inbuf, (int)msdly);
                     if (resu > 0)
                     {
                         // Byte 0 equal to 1 ends the erase. Any other value is one more step done.
@@ -225,7 +225,7 @@ namespace zConfig
             uint msdly = 200;
             int resu, j= 0;
             byte[] inbuf;
-            byte[] xbf = null;
+            byte[] outbuf = null;
 
             Net.Protocol.PortOpen();
             byte adr = byte.Parse(GSetup.DeviceAdr);
@@ -235,7 +235,7 @@ namespace zConfig
                 MessageBox.Show("Порт недоступен.\nВыберите другой порт");
                 return;
             }
-            resu = Net.Protocol.TxRxFrame(adr, 23, ref xbf, out inbuf, (int)msdly);
+            resu = Net.Protocol.TxRxFrame(adr, 23, ref outbuf, out inbuf, (int)msdly);
             if (resu <0)
                 return;
             // Bytes 0–1 hold the log size in bytes, at 16 bytes per record; 320 gives 20 records.
@@ -268,7 +268,7 @@ namespace zConfig
             DoEvents();
             while (lCount > 0)
             {
-                resu = Net.Protocol.TxRxFrame(adr, 24, ref xbf, out inbuf, (int)msdly);
+                resu = Net.Protocol.TxRxFrame(adr, 24, ref outbuf, out inbuf, (int)msdly);
                 if (resu < 0)
                 {
                     gframe.Close();
@@ -305,7 +305,7 @@ namespace zConfig
 
         //Запись информации о событии в журнале
 
-        private void putlog(byte cmd, uint time, ulong k)
+        private void putlog(byte eventCode, uint time, ulong k)
         {
             // Ids come from pozmon, which only btnMonLogClear_Click resets.
             LogMon ls = new LogMon
@@ -313,7 +313,7 @@ namespace zConfig
                 id = pozmon++, //позиция в списке
                 timestamp = time, //метка времени
                 adr = 126,
-                notes = cmd, //последнее событие
+                notes = eventCode, //последнее событие
                 key = k, //приложенный код
             };
             bindingSourceMon.Add(ls);
@@ -333,14 +333,14 @@ namespace zConfig
             byte adr = byte.Parse(GSetup.DeviceAdr);
 
             byte[] inbuf;
-            byte[] xbf = null;
+            byte[] outbuf = null;
 
             if (!Net.Protocol.IsPortOpen())
             {
                 MessageBox.Show("Порт недоступен.\nВыберите другой порт");
                 return;
             }
-                        Net.Protocol.TxRxFrame(adr, 7, ref xbf, out inbuf, 200);
+                        Net.Protocol.TxRxFrame(adr, 7, ref outbuf, out inbuf, 200);
         }
 
         private void groupBox4_Enter(object sender, EventArgs e)

@@ -372,7 +372,7 @@ namespace zConfig
             {
                 return -1;
             }
-            return g_Keys.FindIndex(g_Keys => g_Keys.id == id);
+            return g_Keys.FindIndex(k => k.id == id);
         }
 
         public static void DoEvents()
