@@ -96,12 +96,7 @@ namespace zConfig
                     case eComSta.GetVer:
                         // The current Unix time as a 32-bit value is sent with the version
                         // request.
-                        var dd = DateTime.UtcNow;
-                        var ts = new DateTime(1970, 01, 01);
-                        var e1 = dd - ts;
-                        var ss = e1.TotalSeconds;
-                        var uSec = (UInt32)ss;
-                        data = BitConverter.GetBytes(uSec);
+                        data = BitConverter.GetBytes((UInt32)(DateTime.UtcNow - new DateTime(1970, 01, 01)).TotalSeconds);
 
                         result = Protocol.TxRxFrame(frm.adr, 6, ref data, out dataRx, 200);
                         // Version bytes are shown in reverse order, e.g. 3,2,1 -> "1.2.3".

@@ -51,9 +51,7 @@ namespace zConfig
             uint crc = (~init_crc);
             for (int i = 0; i < len; i++)
             {
-                uint c;
-                c = buf[i];
-                crc = (crc >> 8) ^ crc32r_table[(crc ^ c) & 0xff];
+                crc = (crc >> 8) ^ crc32r_table[(crc ^ buf[i]) & 0xff];
             }
             return ~crc;
         }
@@ -80,7 +78,7 @@ namespace zConfig
             // The CRC is stored without its final inversion.
             crcTmp = ~crcTmp;
             index = bufIn.Length + 2;
-            bufOut[index++] = (byte)(crcTmp & 0xff); ;
+            bufOut[index++] = (byte)(crcTmp & 0xff);
             bufOut[index++] = (byte)((crcTmp >> 0x08) & 0xff);
             bufOut[index++] = (byte)((crcTmp >> 0x10) & 0xff);
             bufOut[index++] = (byte)((crcTmp >> 0x18) & 0xff);

@@ -294,12 +294,12 @@ namespace zConfig
             put_Frame((byte)(wake_tx.Cmd & 0x7f), 0);
 
             // nbytes
-            byte nbt = (byte)wake_tx.ByteCount;
-            put_Frame((byte)nbt, 0);
+            byte nbt = wake_tx.ByteCount;
+            put_Frame(nbt, 0);
 
             // send rest of data
             for (nbt = 0; nbt < wake_tx.ByteCount; nbt++)
-                put_Frame((byte)wake_tx.buf[nbt], 0);
+                put_Frame(wake_tx.buf[nbt], 0);
 
             // send CRC
             tx = wake_tx.Crc;

@@ -20,16 +20,10 @@ namespace zConfig
                 
                     if (uint.TryParse(e.Value.ToString(), out timestamp))
                     {
-                        DateTime datetime;
-                        string s;
                         // Column 1 holds seconds since 1970-01-01 UTC. The DateTime has
                         // Unspecified kind, so ToLocalTime treats it as UTC; 86400 becomes
                         // 02/01/70 00:00:00 UTC before the shift to local time.
-                        DateTime _daytime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-                        _daytime = _daytime.AddSeconds(timestamp);
-                        datetime = _daytime.ToLocalTime();
-                        s = datetime.ToString("dd/MM/yy   HH:mm:ss");
-                        e.Value = s;
+                        e.Value = new DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(timestamp).ToLocalTime().ToString("dd/MM/yy   HH:mm:ss");
                         e.FormattingApplied = true;
                     }
                 }
@@ -85,7 +79,7 @@ namespace zConfig
         void toolStripBtnWriteFlash_Click(object sender, EventArgs e)
         {
             string inistr = ts_status.Text;
-            uint msdly = 800;
+            int msdly = 800;
 
             Net.Protocol.PortOpen();
             // Throws if DeviceAdr is not a number in 0–255, before the port check runs.
@@ -107,7 +101,7 @@ namespace zConfig
             outbuf = new byte[SerrializedStruct<TGSetup>.TypeSize()];
             TGSetup.SaveStruct(ref outbuf, GSetup);
             // Command 19 counts as written only when the result is exactly 0.
-            if (Net.Protocol.TxRxFrame(adr, 19, ref outbuf, out inbuf, (int)msdly) == 0)
+            if (Net.Protocol.TxRxFrame(adr, 19, ref outbuf, out inbuf, msdly) == 0)
             {
                 MessageBox.Show("Конфигурация записана в устройство.");
             }
@@ -122,7 +116,7 @@ namespace zConfig
         void toolStripBtnReadFlash_Click(object sender, EventArgs e)
         {
             string inistr = ts_status.Text;
-            uint msdly = 500;
+            int msdly = 500;
 
             Net.Protocol.PortOpen();
             byte adr = byte.Parse(GSetup.DeviceAdr);
@@ -137,7 +131,7 @@ namespace zConfig
             }
             ts_status.Text = "Извлекаю конфигурацию.";
             // Command 18 needs a positive reply length before GSetup is overwritten from inbuf.
-            if (Net.Protocol.TxRxFrame(adr, 18, ref outbuf, out inbuf, (int)msdly) > 0)
+            if (Net.Protocol.TxRxFrame(adr, 18, ref outbuf, out inbuf, msdly) > 0)
             {
                 TGSetup.ReadStruct(ref GSetup, inbuf);
                 setControlsFromSetup();
@@ -153,7 +147,7 @@ namespace zConfig
         void btnLogErase_Click(object sender, EventArgs e)
         {
             string inistr = ts_status.Text;
-            uint msdly = 200;
+            int msdly = 200;
             int resu;
 
             Net.Protocol.PortOpen();
@@ -177,7 +171,7 @@ namespace zConfig
             // Lets the progress window paint before the blocking serial exchange.
             DoEvents();
 
-            resu = Net.Protocol.TxRxFrame(adr, 20, ref outbuf, out inbuf, (int)msdly);
+            resu = Net.Protocol.TxRxFrame(adr, 20, ref outbuf, out inbuf, msdly);
             if (resu > 0)
             {
                 // Bytes 0–1 of the command 20 reply give the number of erase steps, which sets the
@@ -186,7 +180,7 @@ namespace zConfig
 
                 while (true)
                 {
-                    resu = Net.Protocol.TxRxFrame(adr, 21, ref outbuf, out inbuf, (int)msdly);
+                    resu = Net.Protocol.TxRxFrame(adr, 21, ref outbuf, out inbuf, msdly);
                     if (resu > 0)
                     {
                         // Byte 0 equal to 1 ends the erase. Any other value is one more step done.
@@ -222,7 +216,7 @@ namespace zConfig
         void btnLogLoad_Click(object sender, EventArgs e)
         {
             string inistr = ts_status.Text;
-            uint msdly = 200;
+            int msdly = 200;
             int resu, j= 0;
             byte[] inbuf;
             byte[] outbuf = null;
@@ -235,7 +229,7 @@ namespace zConfig
                 MessageBox.Show("Порт недоступен.\nВыберите другой порт");
                 return;
             }
-            resu = Net.Protocol.TxRxFrame(adr, 23, ref outbuf, out inbuf, (int)msdly);
+            resu = Net.Protocol.TxRxFrame(adr, 23, ref outbuf, out inbuf, msdly);
             if (resu <0)
                 return;
             // Bytes 0–1 hold the log size in bytes, at 16 bytes per record; 320 gives 20 records.
@@ -268,7 +262,7 @@ namespace zConfig
             DoEvents();
             while (lCount > 0)
             {
-                resu = Net.Protocol.TxRxFrame(adr, 24, ref outbuf, out inbuf, (int)msdly);
+                resu = Net.Protocol.TxRxFrame(adr, 24, ref outbuf, out inbuf, msdly);
                 if (resu < 0)
                 {
                     gframe.Close();
@@ -280,7 +274,7 @@ namespace zConfig
                     break;
 
                 // The reply is split into 16-byte records: event at +0, time at +4, key at +8.
-                for (int idx = resu, i = 0; i < idx; i += 16)
+                for (int i = 0; i < resu; i += 16)
                 {
                     lg = new Log
                     {

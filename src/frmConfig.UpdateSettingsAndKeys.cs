@@ -241,7 +241,7 @@ namespace zConfig
                         throw new exceptProtocol("Старт загрузки во Flash.\nИстек тайм аут.");
 
 
-                    reader.BaseStream.Seek(0 + 16, SeekOrigin.Begin);
+                    reader.BaseStream.Seek(16, SeekOrigin.Begin);
                     fileLen -= 16;
                     progBarUpdate.Maximum = (int)((fileLen / 64) + 1);
 
@@ -492,7 +492,7 @@ namespace zConfig
             GSetup.RestoreZum(panZum);
             GSetup.RestoreZamok(panZamok);
 
-            float t = (float)trackBarTimeWork.Value / 10.0f;
+            float t = trackBarTimeWork.Value / 10.0f;
             lblTimeWork.Text = string.Format("Время работы {0:#,##0.0;(#,##0.0);Zero} сек.", t);
         }
 
@@ -589,8 +589,7 @@ namespace zConfig
 
             if ((getIdxKey(key.id) != (-1)))
             {
-                int t=-1;
-                t = dGVKeys.Rows.Cast<DataGridViewRow>().Where(r => r.Cells[0].Value.Equals(key.id)).First().Index;
+                int t = dGVKeys.Rows.Cast<DataGridViewRow>().Where(r => r.Cells[0].Value.Equals(key.id)).First().Index;
 
                 dGVKeys.Rows[t].Selected = true;
                 DoEvents();
@@ -658,7 +657,6 @@ namespace zConfig
 
             foreach (W1Key key in g_Keys)
             {
-                cmd = null;
                 cmd = BitConverter.GetBytes(key.id);
                 if (key.blk)
                     cmd[7] = 0xff;
@@ -876,14 +874,7 @@ namespace zConfig
                     uint num = 0;
                     if (uint.TryParse(e.Value.ToString(), out num))
                     {
-                        DateTime local;
-                        string str;
-
-                        DateTime UNIX = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-                        UNIX = UNIX.AddSeconds(num);
-                        local = UNIX.ToLocalTime();
-                        str = local.ToString("dd/MM/yy   HH:mm:ss");
-                        e.Value = str;
+                        e.Value = new DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(num).ToLocalTime().ToString("dd/MM/yy   HH:mm:ss");
                         e.FormattingApplied = true;
                     }
                 }
@@ -930,9 +921,8 @@ namespace zConfig
         {
             try
             {
-                int t = -1;
                 UInt64 kid = id & 0x00FFFFFFFFFFFFFF;
-                t = dGVKeys.Rows.Cast<DataGridViewRow>().Where(r => r.Cells[0].Value.Equals(kid)).First().Index;
+                int t = dGVKeys.Rows.Cast<DataGridViewRow>().Where(r => r.Cells[0].Value.Equals(kid)).First().Index;
                 return dGVKeys.Rows[t].Cells[1].Value.ToString();
             }
             catch

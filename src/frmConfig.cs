@@ -419,7 +419,7 @@ namespace zConfig
             int idx = int.Parse(ag.Tag.ToString());
             // The dial label is built from Net.adc, not from the gauge's own Value, so it keeps
             // the full reading: 1234 shows as "1.23k".
-            float f = (float)Net.adc[idx]/1000.0f;
+            float f = Net.adc[idx] / 1000.0f;
             ag.GaugeLabels[0].Text = f.ToString("n2") + "k";
         }
 
@@ -428,10 +428,6 @@ namespace zConfig
             AGauge ag = sender as AGauge;
             // Every gauge must sit directly in a GroupBox, or this cast throws.
             var g = (GroupBox)ag.Parent;
-            var frm = g.FindForm();
-            
-            int iT = int.Parse(ag.Tag.ToString());
-            string tn = "ledBulb" + ag.Tag.ToString();
 
             // The lamp and the caption are found in the same GroupBox by a Tag string equal to the
             // gauge's Tag. If either is missing, the result is null and the assignments below
@@ -630,7 +626,7 @@ namespace zConfig
                 blockRecursion = true;
                 trackBarTimeWork.Value = trackValue;
                 // The track bar counts tenths of a second, so a value of 50 is shown as 5.0 s.
-                float f = (float)trackBarTimeWork.Value / (float)10.0;
+                float f = trackBarTimeWork.Value / 10.0f;
                 lblTimeWork.Text = string.Format("Время работы {0:#,##0.0;(#,##0.0);Zero} сек.", f);
                 blockRecursion = false;
             }
@@ -640,7 +636,7 @@ namespace zConfig
         {
             
             TrackBar t = sender as TrackBar;
-            float f = (float)t.Value/ (float)10.0;    
+            float f = t.Value / 10.0f;
             // Scroll refreshes the caption on every move. ValueChanged rewrites it only when it
             // snaps the value to the step.
             lblTimeWork.Text = string.Format("Время работы {0:#,##0.0;(#,##0.0);Zero} сек.", f);
@@ -705,7 +701,7 @@ namespace zConfig
                 trackBarTimeWork.Value = trackValue = trackBarTimeWork.Minimum = 10;
                 trackBarTimeWork.Maximum = 600;
             }
-            float f = (float)trackBarTimeWork.Value / (float)10.0;
+            float f = trackBarTimeWork.Value / 10.0f;
             lblTimeWork.Text = string.Format("Время работы {0:#,##0.0;(#,##0.0);Zero} сек.", f);
         }
 

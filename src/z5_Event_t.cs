@@ -35,11 +35,8 @@ public evnt_t() {
     /// </summary>
     public z5eventTab getEvnt(byte c) {
             var ret = new z5eventTab();
-            // Codes 68 and above are beyond the known tables and map to a fixed placeholder; the
-            // arithmetic on c before returning has no effect on the result.
+            // Codes 68 and above are beyond the known tables and map to a fixed placeholder.
             if (c > 3 + (16 * 4)) {
-                c -= (16 * 4);
-                c -= 4;
                 return new z5eventTab {
                     str = "Event > 67",
                         col = Color.GhostWhite
