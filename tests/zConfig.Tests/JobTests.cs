@@ -50,7 +50,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J01_Start_ShowsFirstPageAndPorts()
+        public void Start_ShowsFirstPageAndPorts()
         {
             string dir = Path.GetDirectoryName(typeof(frmConfig).Assembly.Location), old = S.strSettingFileName, file;
             int width = S.FormWidth;
@@ -78,7 +78,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J02_Connect_ShowsPortAndVersion()
+        public void Connect_ShowsPortAndVersion()
         {
             using (var app = new App())
             {
@@ -104,7 +104,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J03_ChoosePort_SavesAndReopens()
+        public void ChoosePort_SavesAndReopens()
         {
             // saved from an earlier run: a port without a device
             using (var app = new App("/dev/ttyUSB0", Path.Combine(Path.GetTempPath(), "zc-none")))
@@ -120,7 +120,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J04_Monitoring_ShowsEventRows()
+        public void Monitoring_ShowsEventRows()
         {
             using (var app = new App())
             {
@@ -143,7 +143,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J05_LoopStatus_GaugesLampsAndSlider()
+        public void LoopStatus_GaugesLampsAndSlider()
         {
             using (var app = new App())
             {
@@ -170,7 +170,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J06_LearnKey_AddsOrSelectsRow()
+        public void LearnKey_AddsOrSelectsRow()
         {
             using (var app = new App())
             {
@@ -198,7 +198,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J07_EditAndDeleteKey()
+        public void EditAndDeleteKey()
         {
             using (var app = new App())
             {
@@ -218,7 +218,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J08_KeysToAndFromDevice()
+        public void KeysToAndFromDevice()
         {
             using (var app = new App())
             {
@@ -238,7 +238,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J09_KeysExcel_ExportImportAndLoadAtStart()
+        public void KeysExcel_ExportImportAndLoadAtStart()
         {
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
             var keys = new[] { K1 + "|Анна|False", K2 + "|Борис|True" };
@@ -267,7 +267,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J10_EventLog_LoadSaveErase()
+        public void EventLog_LoadSaveErase()
         {
             using (var app = new App())
             {
@@ -309,7 +309,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J17_About_ShowsProductAndVersion()
+        public void About_ShowsProductAndVersion()
         {
             using (var app = new App())
             {
@@ -331,7 +331,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J18_ProgramFolder_OpensExplorer()
+        public void ProgramFolder_OpensExplorer()
         {
             string dir = Path.GetTempPath() + Guid.NewGuid(), args = dir + "/args", path = Environment.GetEnvironmentVariable("PATH");
             Directory.CreateDirectory(dir);
@@ -355,7 +355,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J19_Exit_ClosesAndSavesWindow()
+        public void Exit_ClosesAndSavesWindow()
         {
             int width = S.FormWidth;
             using (var app = new App())

@@ -32,7 +32,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void Rule_Wake_StuffingForeignReplyAndTimeout()
+        public void Wake_StuffingForeignReplyAndTimeout()
         {
             using (var dev = new Device())
             {
@@ -68,14 +68,14 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void Rule_Crc32_CheckVector()
+        public void Crc32_CheckVector()
         {
             byte[] check = Encoding.ASCII.GetBytes("123456789");
             Assert.Equal(0xCBF43926u, new Crc().calc(0, check, check.Length));
         }
 
         [Fact]
-        public void Rule_EventCodeRanges()
+        public void EventCodeRanges()
         {
             var ev = new evnt_t();
             Assert.Equal("Проход по карте ", ev.getEvnt(0).str);
@@ -91,7 +91,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void Rule_AddressBox_DigitsUpTo255()
+        public void AddressBox_DigitsUpTo255()
         {
             using (var app = new App())
             {
@@ -118,7 +118,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void Rule_LockSlider_SnapsToStepOfType()
+        public void LockSlider_SnapsToStepOfType()
         {
             using (var app = new App())
             {
@@ -144,7 +144,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void Rule_Setup_XmlAndBinaryRoundTrip()
+        public void Setup_XmlAndBinaryRoundTrip()
         {
             var s = new TGSetup
             {
@@ -172,7 +172,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void Rule_KeyRecord_AndSearch()
+        public void KeyRecord_AndSearch()
         {
             var blocked = new W1Key(new byte[] { 1, 2, 3, 4, 5, 6, 7, 0xFF });
             Assert.Equal(0x07060504030201ul, blocked.id);
@@ -187,7 +187,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void Rule_Update_DamagedFileStopsBeforeBootLoader()
+        public void Update_DamagedFileStopsBeforeBootLoader()
         {
             string file = Path.Combine(Path.GetTempPath(), "z5rs_up_bad" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".enc");
             byte[] image = File.ReadAllBytes(Path.Combine(Device.Root, "stubs/ftp/z5rs/z5rs_up_1_0_4.enc"));
@@ -212,7 +212,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void Rule_FtpListing_PicksNewerVersionOnly()
+        public void FtpListing_PicksNewerVersionOnly()
         {
             string dir = Path.Combine(Path.GetTempPath(), "zcftp" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);

@@ -59,7 +59,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J11_EditSettings_ModePagesAndLockTime()
+        public void EditSettings_ModePagesAndLockTime()
         {
             using (var app = new App())
             {
@@ -88,7 +88,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J12_SettingsFile_SaveAsAndOpenRestoreControls()
+        public void SettingsFile_SaveAsAndOpenRestoreControls()
         {
             string old = S.strSettingFileName;
             string file = Path.Combine(Path.GetTempPath(), "zcset" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".xml");
@@ -116,7 +116,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J13_DeviceConfig_WriteThenReadRestoresControls()
+        public void DeviceConfig_WriteThenReadRestoresControls()
         {
             using (var app = new App())
             {
@@ -138,7 +138,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J14_DeviceAddress_GetSetAndTalkToTypedAddress()
+        public void DeviceAddress_GetSetAndTalkToTypedAddress()
         {
             using (var app = new App())
             {
@@ -160,7 +160,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J15_FirmwareUpdate_FromChosenFile()
+        public void FirmwareUpdate_FromChosenFile()
         {
             string dir = Path.Combine(Path.GetTempPath(), "zcfw" + Guid.NewGuid().ToString("N").Substring(0, 8));
             string file = Path.Combine(dir, "z5rs_up_1_0_4.enc");
@@ -196,7 +196,7 @@ namespace zConfig.Tests
         }
 
         [Fact]
-        public void J16_SearchUpdates_DownloadsNewerThenSaysLatest()
+        public void SearchUpdates_DownloadsNewerThenSaysLatest()
         {
             string dir = Path.Combine(Path.GetTempPath(), "zcup" + Guid.NewGuid().ToString("N").Substring(0, 8));
             string local = Path.GetFullPath("z5rs_up_1_0_4.enc");
