@@ -102,7 +102,6 @@ namespace zConfig
                         // Version bytes are shown in reverse order, e.g. 3,2,1 -> "1.2.3".
                         if (result >= 4) {
                             frm.VerFW.Text = $"{dataRx[2]}.{dataRx[1]}.{dataRx[0]}";
-                            BitConverter.ToInt32(dataRx, 0);
                             eCom = eComSta.Pool;
                         }
                         break;
@@ -132,7 +131,7 @@ namespace zConfig
                         data = null;
                         result = Protocol.TxRxFrame(frm.adr, 15, ref data, out dataRx, 200);
                         // Accepts only an 8-byte reply, the size of the key id.
-                        if (result >= 0 && result == 8) {
+                        if (result == 8) {
                             W1Key w1 = new W1Key();
                             w1.id = BitConverter.ToUInt64(dataRx, 0);
                             w1.name = "1234567";
@@ -143,7 +142,7 @@ namespace zConfig
                     case eComSta.ADC:
                         data = null;
                         result = Protocol.TxRxFrame(frm.adr, 17, ref data, out dataRx, 200);
-                        if (result >= 0 && result == 6)
+                        if (result == 6)
                         {
                             float f_adc;
                             for(int i=0;i<3;i++)
