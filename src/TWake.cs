@@ -20,7 +20,7 @@ namespace zConfig
                 return -1;
 
             // addess
-            wake_tx.Add = adr;
+            wake_tx.Adr = adr;
             // command to device
             wake_tx.Cmd = cmd;
             // number of bytes to send
@@ -135,9 +135,9 @@ namespace zConfig
                     // if addr !=0 && addr ! != ADR_PC -> discard packet, search next packet
                     {
                         c &= 0x7f;
-                        if ((c == 0) || (c == wake_tx.Add))
+                        if ((c == 0) || (c == wake_tx.Adr))
                         {
-                            wake_rx.Add = c;
+                            wake_rx.Adr = c;
                             wake_rx.Crc = Do_Crc8(c, wake_rx.Crc);
                             wake_rx.State = ReceiveState.WAIT_CMD;
                         }
@@ -148,7 +148,7 @@ namespace zConfig
                     }
                     else
                     {
-                        wake_rx.Add = 0;
+                        wake_rx.Adr = 0;
                         rx_command(c);
                     }
                     break;
@@ -287,8 +287,8 @@ namespace zConfig
             tx_buf[tx_ptr++] = 0xc0;
 
             // address
-            if (wake_tx.Add != 0)
-                put_Frame((byte)(wake_tx.Add | 0x80), 0x80);
+            if (wake_tx.Adr != 0)
+                put_Frame((byte)(wake_tx.Adr | 0x80), 0x80);
 
             // command
             put_Frame((byte)(wake_tx.Cmd & 0x7f), 0);

@@ -4,7 +4,7 @@ namespace zConfig
 	{
 		public ReceiveState State;
 		public byte Ptr;			// data buffer pointer
-		public byte Add;
+		public byte Adr;			// device address
 		public byte Cmd;
 		public byte[] buf;			// Bytes to send or received
 		public byte ByteCount;			// number of bytes
