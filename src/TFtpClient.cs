@@ -228,11 +228,9 @@ namespace zConfig
             public void GetFtpVersionTxtGuide()
                 {
                 string serverUri;
-                string downloaduri;
 
                 serverUri = "ftp://" + m_login + ":" + m_passwd + "@" + m_uri+ "/"+ m_fullPath+ "/" ;
-                downloaduri = serverUri;
-                serverUri = downloaduri + "version.txt";
+                serverUri += "version.txt";
 
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(serverUri);
                 request.Proxy = null;

@@ -668,7 +668,7 @@ namespace zConfig
                 }
                 // The address is stored before the key reaches the text box, so GSetup and
                 // frmControl.adr already hold the value the text will have after this keystroke.
-                GSetup.DeviceAdr = ((byte)adr).ToString();
+                GSetup.DeviceAdr = adr.ToString();
                 // frmControl.adr is kept equal to GSetup.DeviceAdr, which always holds 0..255
                 // here, so byte.Parse does not fail.
                 frmControl.adr = byte.Parse(GSetup.DeviceAdr);
